@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace MiVeterinaria.Core.Interfaces
+{
+    public interface IDbConnectionFactory
+    {
+        IDbConnection CreateOpenConnection();
+    }
+}

@@ -1,0 +1,8 @@
+namespace MiVeterinaria.Core.Models
+{
+    public class ConfiguracionItem
+    {
+        public string Clave { get; set; }
+        public string Valor { get; set; }
+    }
+}
