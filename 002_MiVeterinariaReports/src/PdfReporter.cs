@@ -7,8 +7,8 @@ namespace MiVeterinaria.Reports
     using System.Linq;
     using MiVeterinaria.Core.Dtos;
     using MiVeterinaria.Core.Models;
-    using PdfSharp.Drawing;
-    using PdfSharp.Pdf;
+    using PdfSharpCore.Drawing;
+    using PdfSharpCore.Pdf;
 
     /// <summary>Shared paginated layout; page dimensions come from the document.</summary>
     internal sealed class PdfLayout : IDisposable
@@ -60,7 +60,7 @@ namespace MiVeterinaria.Reports
             // page is opened.
             graphics?.Dispose();
             page = document.AddPage();
-            page.Size = PdfSharp.PageSize.A4;
+            page.Size = PdfSharpCore.PageSize.A4;
             // graphics must be assigned before the Wrap call below, because Wrap measures text
             // with it.
             graphics = XGraphics.FromPdfPage(page);

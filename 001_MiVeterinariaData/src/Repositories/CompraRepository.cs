@@ -73,7 +73,7 @@ namespace MiVeterinaria.Data.Repositories
                 c.Execute(
                     @"INSERT INTO inventario_movimientos
                       (producto_id, tipo, cantidad, existencia_resultante, motivo, referencia, usuario_id, fecha)
-                      VALUES (@id, 'compra', @cantidad, @nueva, 'Compra', @ref, @usuarioId, @ahora)",
+                      VALUES (@id, 'compra', @cantidad, @nueva, 'Compra', @ref, @UsuarioId, @ahora)",
                     new { id = d.ProductoId, cantidad = d.Cantidad, nueva, @ref = "Compra #" + id,
                         compra.UsuarioId, ahora }, tx);
             }
