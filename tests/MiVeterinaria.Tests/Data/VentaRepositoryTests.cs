@@ -11,16 +11,7 @@ namespace MiVeterinaria.Tests.Data
         // Una cajera con su caja abierta (500 iniciales) y un producto con 5 piezas.
         private static (int usuario, int caja, int producto) Sembrar(BaseDePrueba db)
         {
-            int usuario, producto;
-            using (var cn = db.Factory.CreateOpenConnection())
-            {
-                usuario = cn.ExecuteScalar<int>(
-                    @"INSERT INTO usuarios (nombre, usuario, password_hash, rol_id, activo, fecha_creacion)
-                      VALUES ('Cajera', 'cajera', 'x', 1, 1, @f); SELECT last_insert_rowid();", new { f = DateTime.Now });
-                producto = cn.ExecuteScalar<int>(
-                    @"INSERT INTO productos (nombre, precio_venta, costo, existencia)
-                      VALUES ('Croquetas 1kg', '100', '60', '5'); SELECT last_insert_rowid();");
-            }
+            int usuario = db.CrearUsuario(), producto = db.CrearProducto();
             int caja = new CajaRepository(db.Factory).AbrirCaja(usuario, 500m);
             return (usuario, caja, producto);
         }
