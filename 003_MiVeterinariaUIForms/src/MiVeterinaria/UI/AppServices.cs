@@ -42,7 +42,7 @@ namespace MiVeterinaria.UI
             // Runs once and only on the primary computer. A second call is ignored while the agent
             // exists.
             if (!Nube.IsPrimary || stockAgent != null) return;
-            stockClient = new BranchStockClient("https://veterinaria-nube.example/veterinaria-local-respaldos/api/v1/inventario-sucursales/");
+            stockClient = new BranchStockClient(ServidoresNube.Nube + "/veterinaria-local-respaldos/api/v1/inventario-sucursales/");
             stock = new BranchStockService(Factory, stockClient, ConexionStock);
             stockAgent = new System.Threading.CancellationTokenSource();
             var token = stockAgent.Token;
@@ -375,7 +375,7 @@ namespace MiVeterinaria.UI
         public TransferService TraspasosNube { get; private set; }
         private void IniciarTraspasosNube()
         {
-            TraspasosNube = new TransferService(Factory, new TransferClient(null, "https://veterinaria-nube.example/veterinaria-local-traspasos/api/v1/"), () =>
+            TraspasosNube = new TransferService(Factory, new TransferClient(null, ServidoresNube.Nube + "/veterinaria-local-traspasos/api/v1/"), () =>
             {
                 var sesion = Nube.State(); var sucursal = sesion?.Branch;
                 return sucursal == null ? null : new TransferConnection { DeviceToken = sesion.DeviceToken, Context = new Kodomo.Access.Transfers.TransferContext { AccountId = sesion.AccountId, BusinessId = sucursal.BusinessId, BusinessName = sucursal.Business, BranchId = sucursal.Id, BranchName = sucursal.Name, DatabaseId = sucursal.DatabaseId, DeviceId = sesion.DeviceId, Generation = sucursal.Generation } };

@@ -43,7 +43,7 @@ namespace MiVeterinaria.Services.Updates
                 timeout.CancelAfter(TimeSpan.FromMinutes(3));
                 cancellation = timeout.Token;
                 using (var response = await client.GetAsync(
-                    "https://descargas.example/actualizaciones/mi-veterinaria-pos/windows/stable.json",
+                    MiVeterinaria.Data.ServidoresNube.Descargas + "/actualizaciones/mi-veterinaria-pos/windows/stable.json",
                     HttpCompletionOption.ResponseHeadersRead, cancellation).ConfigureAwait(false))
                 {
                     if (response.StatusCode != HttpStatusCode.OK)
