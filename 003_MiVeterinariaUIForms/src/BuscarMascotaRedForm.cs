@@ -1,7 +1,5 @@
-using MiVeterinaria.Core.Helpers;
 using MiVeterinaria.Core.Models;
 using MiVeterinaria.Data.Repositories;
-using MiVeterinaria.Reports.Services;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -43,5 +43,9 @@ namespace Kodomo.Access.Transfers
         [DataMember(Name = "code")] public string Code { get; set; }
         [DataMember(Name = "peers")] public List<TransferPeer> Peers { get; set; }
         [DataMember(Name = "context")] public TransferContext Context { get; set; }
+        /// <summary>The branch's current transfers epoch ("enable", "context", "sync"); sent back as X-Transfers-Epoch.</summary>
+        [DataMember(Name = "epoch")] public string Epoch { get; set; }
+        /// <summary>The server sequence the branch has reached ("sync") or was given to an operation.</summary>
+        [DataMember(Name = "cursor")] public long Cursor { get; set; }
     }
 }

@@ -29,5 +29,21 @@ namespace MiVeterinaria.Tests.Services
                 }
             }
         }
+
+        [Fact]
+        public void ElListadoQueTerminaHoyIncluyeLaCompraDeHoy()
+        {
+            using (var db = new BaseDePrueba())
+            {
+                int usuario = db.CrearUsuario("encargado"), producto = db.CrearProducto();
+                var servicio = new CompraService(new CompraRepository(db.Factory));
+                var compra = servicio.RegistrarCompra(null, new List<CompraLinea> { new CompraLinea { ProductoId = producto, Nombre = "Croquetas 1kg", Cantidad = 1m, CostoUnitario = 50m } }, "", false, usuario);
+
+                // ComprasForm passes the pickers' dates, whose "Al" value is today at midnight.
+                var lista = servicio.Listar(DateTime.Today.AddDays(-30), DateTime.Today, null);
+
+                Assert.Contains(lista, c => c.Id == compra.Id);
+            }
+        }
     }
 }

@@ -73,7 +73,7 @@ namespace MiVeterinaria.UI
             // A linked primary computer searches directly. A client terminal relays through the
             // main computer. Any other setup cannot search.
             if (stock != null && ConexionStock() != null) reply = await stock.Search(query, cancellation).ConfigureAwait(false);
-            else if (RedConfig.Modo == ModoRed.Cliente) reply = await System.Threading.Tasks.Task.Run(() => ConsultarDesdeCaja(user, query, cancellation), cancellation).ConfigureAwait(false);
+            else if (RedConfig.Modo == ModoRed.Caja) reply = await System.Threading.Tasks.Task.Run(() => ConsultarDesdeCaja(user, query, cancellation), cancellation).ConfigureAwait(false);
             else throw new InvalidOperationException("Vincula esta sucursal desde Cuenta y servicios.");
             if (Session.Revision != revision) throw new InvalidOperationException("La sesión cambió. Vuelve a consultar con tu usuario.");
             // Permission is checked again after the wait because the user may have been

@@ -39,5 +39,15 @@ namespace MiVeterinaria.Services
             };
             return _repo.Registrar(compra, actualizarCosto);
         }
+
+        /// <summary>
+        /// Purchases from the start of desde's day to the end of hasta's day, newest first;
+        /// proveedorId null means every supplier.
+        /// </summary>
+        public List<Compra> Listar(DateTime desde, DateTime hasta, int? proveedorId = null)
+            => _repo.Listar(desde.Date, hasta.Date.AddDays(1).AddTicks(-1), proveedorId);
+
+        /// <summary>The purchase with its lines, or null.</summary>
+        public Compra ObtenerPorId(int id) => _repo.ObtenerPorId(id);
     }
 }

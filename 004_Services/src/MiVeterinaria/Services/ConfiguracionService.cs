@@ -47,6 +47,13 @@ namespace MiVeterinaria.Services
             lock (_lock) _valores[clave] = valor;
         }
 
+        /// <summary>Saves several keys in one transaction, then updates the cache.</summary>
+        public void GuardarVarios(IDictionary<string, string> valores)
+        {
+            _repo.GuardarVarios(valores);
+            lock (_lock) foreach (var kv in valores) _valores[kv.Key] = kv.Value;
+        }
+
         public string NegocioNombre => Get("negocio.nombre", "Mi Veterinaria");
         public string MonedaSimbolo => Get("moneda.simbolo", "$");
         public bool ImpuestoActivo => GetBool("impuesto.activo", false);

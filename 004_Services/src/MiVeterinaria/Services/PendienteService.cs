@@ -13,5 +13,7 @@ namespace MiVeterinaria.Services
         public List<Pendiente> Listar() => _repo.Listar();
         public Pendiente ObtenerPorId(int id) => _repo.ObtenerPorId(id);
         public void Eliminar(int id) => _repo.Eliminar(id);
+        /// <summary>Suspends a ticket: stores the header and its lines and returns the new id.</summary>
+        public int Guardar(Pendiente p) => _repo.Guardar(p);
     }
 }

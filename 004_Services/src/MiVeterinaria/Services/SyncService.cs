@@ -232,6 +232,8 @@ namespace MiVeterinaria.Services
                     _config.Guardar("sync.reportes_activo", r.Reportes ? "1" : "0");
                     _config.Guardar("sync.catalogo_activo", r.Catalogo ? "1" : "0");
                     _config.Guardar("sync.suscripcion_vence", r.Vence.HasValue ? r.Vence.Value.ToString("yyyy-MM-dd") : "");
+                    // The subscription names the chain's head branch ("matriz"): it publishes the catalogue.
+                    _config.Guardar("sucursal.es_matriz", d.ContainsKey("matriz") && Convert.ToBoolean(d["matriz"]) ? "1" : "0");
                 }
             }
             catch (Exception ex) { r.Mensaje = MensajeCorto(ex); }

@@ -112,8 +112,8 @@ namespace MiVeterinaria.UI.Transfers
         /// </summary>
         private sealed class Row
         {
-            private readonly Dalrarel.Access.Transfers.TransferPeer peer; private readonly bool own;
-            public Row(Dalrarel.Access.Transfers.TransferPeer p, bool own) { peer = p; this.own = own; }
+            private readonly Kodomo.Access.Transfers.TransferPeer peer; private readonly bool own;
+            public Row(Kodomo.Access.Transfers.TransferPeer p, bool own) { peer = p; this.own = own; }
             public string Name => peer.Name + (own ? " · Esta sucursal" : "");
             public string Principal => peer.HasPrimary ? "Registrada" : "Sin principal registrada";
             public string Transfers => peer.Enabled ? "Configurados" : "Sin configurar";

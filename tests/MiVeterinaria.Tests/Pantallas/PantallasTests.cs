@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using MiVeterinaria.Core.Dtos;
+using MiVeterinaria.Core.Enums;
+using MiVeterinaria.Core.Models;
+using MiVeterinaria.Data.Repositories;
+using MiVeterinaria.Printing;
+using MiVeterinaria.Services;
+using MiVeterinaria.UI;
+using MiVeterinaria.UI.Forms;
+using Xunit;
+
+namespace MiVeterinaria.Tests.Pantallas
+{
+    public class PantallasTests
+    {
+        private const string Password = "Clave-1234";
+
+        // Under Xvfb, with the owner signed in and a register open, every screen of issue 7 is
+        // built, shown, pumped once and closed. A screen that asks for a missing table, column,
+        // setting or file fails here.
+        [Fact]
+        public void CadaPantallaAbreYCierraConLaDuenaDentro()
+        {
+            Exception error = null;
+            var hilo = new Thread(() => { try { Recorrer(); } catch (Exception ex) { error = ex; } }) { IsBackground = true };
+            // WinForms needs a single-threaded apartment.
+            hilo.SetApartmentState(ApartmentState.STA);
+            hilo.Start();
+            // A screen that opens a modal message box while loading would wait forever.
+            Assert.True(hilo.Join(TimeSpan.FromMinutes(3)), "Una pantalla se quedó esperando (¿un cuadro de mensaje al abrir?).");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        private static void Recorrer()
+        {
+            using (var db = new BaseDePrueba())
+            {
+                var s = Servicios(db);
+                new FirstRunService(db.Factory).Completar("Dueña de prueba", "duena", Password, "Veterinaria de prueba", "Calle 1", "555");
+                s.Config.Recargar();
+                var duena = s.Auth.Login("duena", Password);
+                s.Session.Iniciar(duena, s.Auth.ObtenerPermisos(duena.Id));
+                s.Session.CajaActual = s.Caja.AbrirCaja(duena.Id, 500m);
+                // Backups go to the test folder, never to the machine's data folder.
+                var respaldos = Path.Combine(db.Carpeta, "respaldos");
+                s.Config.Guardar(ConfigKeys.RespaldoCarpeta, respaldos);
+                s.Backup.CrearRespaldoYPodar(respaldos, 0);
+                db.CrearProducto();
+                s.Veterinarios.Crear(new Veterinario { Nombre = "Dra. Prueba", Cedula = "123" });
+
+                // One consultation charged (a sale for the report, tickets and returns) and one
+                // left ready to charge.
+                var cobrada = ConsultaLista(s, duena.Id, "Firulais");
+                var total = s.Consultas.ObtenerPorId(cobrada).Total;
+                s.Consultas.Cobrar(cobrada, new List<VentaLinea>(), new List<PagoInput> { new PagoInput { Metodo = MetodoPago.Efectivo, Monto = total } },
+                    duena.Id, s.Session.CajaActual.Id);
+                var lista = s.Consultas.ObtenerPorId(ConsultaLista(s, duena.Id, "Michi"));
+                var usuario = s.Usuarios.ObtenerPorId(duena.Id);
+
+                var pantallas = new List<(string nombre, Func<Form> crear)>
+                {
+                    ("VentaForm", () => new VentaForm(s)),
+                    ("ProductosForm", () => new ProductosForm(s)),
+                    ("ProductosForm insumos", () => new ProductosForm(s, true)),
+                    ("CorteCajaForm", () => new CorteCajaForm(s)),
+                    ("ComprasForm", () => new ComprasForm(s)),
+                    ("ProveedoresForm", () => new ProveedoresForm(s)),
+                    ("ProveedorEditForm", () => new ProveedorEditForm(s, null)),
+                    ("ReporteVentasForm", () => new ReporteVentasForm(s)),
+                    ("ConsultarTicketForm", () => new ConsultarTicketForm(s)),
+                    ("DevolucionesForm", () => new DevolucionesForm(s)),
+                    ("CobroOrdenUnificadoForm", () => new CobroOrdenUnificadoForm(s, lista)),
+                    ("ConfiguracionVetForm", () => new ConfiguracionVetForm(s)),
+                    ("RespaldoForm", () => new RespaldoForm(s)),
+                    ("VeterinariosForm", () => new VeterinariosForm(s)),
+                    ("PermisosUsuarioForm", () => new PermisosUsuarioForm(s, usuario))
+                };
+                var fallas = new List<string>();
+                var actual = "";
+                // An exception in a handler run by DoEvents (Shown, a timer) would otherwise open
+                // the modal error dialog.
+                Application.ThreadException += (o, e) => fallas.Add(actual + ": " + e.Exception);
+                foreach (var (nombre, crear) in pantallas)
+                {
+                    actual = nombre;
+                    try
+                    {
+                        using (var f = crear())
+                        {
+                            f.Show();
+                            Application.DoEvents();
+                            f.Close();
+                        }
+                    }
+                    catch (Exception ex) { fallas.Add(nombre + ": " + ex); }
+                }
+                Assert.True(fallas.Count == 0, string.Join(Environment.NewLine + Environment.NewLine, fallas));
+            }
+        }
+
+        // A consultation for a new pet, taken through waiting and in progress to 'lista'.
+        private static int ConsultaLista(AppServices s, int usuarioId, string mascota)
+        {
+            var cliente = s.Clientes.Crear(new Cliente { Nombre = "Dueño de " + mascota, Telefono = "555" });
+            var mascotaId = s.Mascotas.Crear(new Mascota { ClienteId = cliente, Nombre = mascota, Especie = "Perro", Tamano = "mediano" });
+            var servicio = s.ServiciosVet.Listar(true).First().Id;
+            var id = s.Consultas.Crear(mascotaId, new[] { servicio }, "Dra. Prueba", "Revisión", "", usuarioId);
+            s.Consultas.Iniciar(id);
+            s.Consultas.MarcarLista(id);
+            return id;
+        }
+
+        // The services the screens use, built as AppServices.Crear builds them but over the test
+        // database: Crear itself opens the machine's data folder and starts the cloud, e-mail and
+        // sync timers. The setters are private, hence reflection.
+        private static AppServices Servicios(BaseDePrueba db)
+        {
+            var s = new AppServices();
+            void Poner(string propiedad, object valor) => typeof(AppServices).GetProperty(propiedad).SetValue(s, valor);
+            var f = db.Factory;
+            var usuariosRepo = new UsuarioRepository(f);
+            var productosRepo = new ProductoRepository(f);
+            var ventasRepo = new VentaRepository(f);
+            var mascotasRepo = new MascotaRepository(f);
+            var serviciosRepo = new ServicioVetRepository(f);
+            var traspasosRepo = new TraspasoRepository(f);
+            var printer = new ThermalTicketPrinter();
+            var config = new ConfiguracionService(new ConfiguracionRepository(f));
+            var auth = new AuthService(usuariosRepo);
+            var ventas = new VentaService(ventasRepo, productosRepo, config, printer);
+            var session = new AppSession();
+            Poner("Factory", f);
+            Poner("Printer", printer);
+            Poner("Config", config);
+            Poner("Auth", auth);
+            Poner("Usuarios", new UsuarioService(usuariosRepo));
+            Poner("Productos", new ProductoService(productosRepo, new CategoriaRepository(f), new InventarioRepository(f)));
+            Poner("Caja", new CajaService(new CajaRepository(f)));
+            Poner("Ventas", ventas);
+            Poner("Reportes", new ReporteService(ventasRepo, config));
+            Poner("Proveedores", new ProveedorService(new ProveedorRepository(f)));
+            Poner("Compras", new CompraService(new CompraRepository(f)));
+            Poner("Pendientes", new PendienteService(new PendienteRepository(f)));
+            Poner("Clientes", new ClienteService(new ClienteRepository(f)));
+            Poner("ServiciosVet", new ServicioVetService(serviciosRepo));
+            Poner("Mascotas", new MascotaService(mascotasRepo));
+            Poner("Consultas", new ConsultaService(new ConsultaRepository(f), mascotasRepo, serviciosRepo, ventas,
+                () => session.UsuarioActual != null && usuariosRepo.ObtenerPermisos(session.UsuarioActual.Id).Contains(Permisos.ConsultasGestionar)));
+            Poner("Vacunas", new VacunaService(new VacunaRepository(f)));
+            Poner("Citas", new CitaService(new CitaRepository(f)));
+            Poner("Veterinarios", new VeterinarioService(new VeterinarioRepository(f)));
+            Poner("Sync", new SyncService(config, productosRepo, new InventarioRemotoRepository(f), new ExpedienteRemotoRepository(f), traspasosRepo, ventasRepo));
+            Poner("Traspasos", new TraspasoService(traspasosRepo, productosRepo, config));
+            Poner("Promociones", new PromocionService(new PromocionRepository(f)));
+            Poner("Backup", new BackupService(db.Ruta));
+            Poner("Mantenimiento", new MantenimientoService(new MantenimientoRepository(f)));
+            Poner("Auditoria", new AuditoriaService(new AuditoriaRepository(f)));
+            Poner("Session", session);
+            Poner("Laboratorio", new LaboratorioService(new LaboratorioRepository(f), usuariosRepo, session));
+            Poner("Recetas", new RecetaService(new RecetaRepository(f), usuariosRepo, session));
+            s.ServiciosVet.AsegurarCatalogoInicial();
+            return s;
+        }
+    }
+}
