@@ -155,6 +155,7 @@ namespace MiVeterinaria.UI.Forms
             Nav("↩", "Devoluciones", () => Abrir(new DevolucionesForm(_s)));
             Nav("🛒", "Productos de venta", () => AbrirConPermiso("productos.administrar", "Administrar productos de venta", () => new ProductosForm(_s)));
             Nav("🧴", "Insumos internos", () => AbrirConPermiso("productos.administrar", "Administrar insumos internos", () => new ProductosForm(_s, true)));
+            Nav("📥", "Compras", () => AbrirConPermiso("compras.administrar", "Registrar compras", () => new ComprasForm(_s)));
             Nav("🚚", "Proveedores", () => AbrirConPermiso("proveedores.administrar", "Proveedores", () => new ProveedoresForm(_s)));
             Nav("📊", "Reportes", () => AbrirConPermiso("reportes.ver", "Reportes", () => new ReporteVentasForm(_s)));
             Nav("👤", "Usuarios", () => AbrirConPermiso("usuarios.administrar", "Usuarios", () => new UsuariosForm(_s)));

@@ -27,21 +27,14 @@ namespace MiVeterinaria.Tests.Pantallas
         [Fact]
         public void CadaPantallaAbreYCierraConLaDuenaDentro()
         {
-            Exception error = null;
-            var hilo = new Thread(() => { try { Recorrer(); } catch (Exception ex) { error = ex; } }) { IsBackground = true };
-            // WinForms needs a single-threaded apartment.
-            hilo.SetApartmentState(ApartmentState.STA);
-            hilo.Start();
-            // A screen that opens a modal message box while loading would wait forever.
-            Assert.True(hilo.Join(TimeSpan.FromMinutes(3)), "Una pantalla se quedó esperando (¿un cuadro de mensaje al abrir?).");
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            AppDePrueba.EnSta(Recorrer);
         }
 
         private static void Recorrer()
         {
             using (var db = new BaseDePrueba())
             {
-                var s = Servicios(db);
+                var s = AppDePrueba.Crear(db);
                 new FirstRunService(db.Factory).Completar("Dueña de prueba", "duena", Password, "Veterinaria de prueba", "Calle 1", "555");
                 s.Config.Recargar();
                 var duena = s.Auth.Login("duena", Password);
@@ -114,58 +107,6 @@ namespace MiVeterinaria.Tests.Pantallas
             s.Consultas.Iniciar(id);
             s.Consultas.MarcarLista(id);
             return id;
-        }
-
-        // The services the screens use, built as AppServices.Crear builds them but over the test
-        // database: Crear itself opens the machine's data folder and starts the cloud, e-mail and
-        // sync timers. The setters are private, hence reflection.
-        private static AppServices Servicios(BaseDePrueba db)
-        {
-            var s = new AppServices();
-            void Poner(string propiedad, object valor) => typeof(AppServices).GetProperty(propiedad).SetValue(s, valor);
-            var f = db.Factory;
-            var usuariosRepo = new UsuarioRepository(f);
-            var productosRepo = new ProductoRepository(f);
-            var ventasRepo = new VentaRepository(f);
-            var mascotasRepo = new MascotaRepository(f);
-            var serviciosRepo = new ServicioVetRepository(f);
-            var traspasosRepo = new TraspasoRepository(f);
-            var printer = new ThermalTicketPrinter();
-            var config = new ConfiguracionService(new ConfiguracionRepository(f));
-            var auth = new AuthService(usuariosRepo);
-            var ventas = new VentaService(ventasRepo, productosRepo, config, printer);
-            var session = new AppSession();
-            Poner("Factory", f);
-            Poner("Printer", printer);
-            Poner("Config", config);
-            Poner("Auth", auth);
-            Poner("Usuarios", new UsuarioService(usuariosRepo));
-            Poner("Productos", new ProductoService(productosRepo, new CategoriaRepository(f), new InventarioRepository(f)));
-            Poner("Caja", new CajaService(new CajaRepository(f)));
-            Poner("Ventas", ventas);
-            Poner("Reportes", new ReporteService(ventasRepo, config));
-            Poner("Proveedores", new ProveedorService(new ProveedorRepository(f)));
-            Poner("Compras", new CompraService(new CompraRepository(f)));
-            Poner("Pendientes", new PendienteService(new PendienteRepository(f)));
-            Poner("Clientes", new ClienteService(new ClienteRepository(f)));
-            Poner("ServiciosVet", new ServicioVetService(serviciosRepo));
-            Poner("Mascotas", new MascotaService(mascotasRepo));
-            Poner("Consultas", new ConsultaService(new ConsultaRepository(f), mascotasRepo, serviciosRepo, ventas,
-                () => session.UsuarioActual != null && usuariosRepo.ObtenerPermisos(session.UsuarioActual.Id).Contains(Permisos.ConsultasGestionar)));
-            Poner("Vacunas", new VacunaService(new VacunaRepository(f)));
-            Poner("Citas", new CitaService(new CitaRepository(f)));
-            Poner("Veterinarios", new VeterinarioService(new VeterinarioRepository(f)));
-            Poner("Sync", new SyncService(config, productosRepo, new InventarioRemotoRepository(f), new ExpedienteRemotoRepository(f), traspasosRepo, ventasRepo));
-            Poner("Traspasos", new TraspasoService(traspasosRepo, productosRepo, config));
-            Poner("Promociones", new PromocionService(new PromocionRepository(f)));
-            Poner("Backup", new BackupService(db.Ruta));
-            Poner("Mantenimiento", new MantenimientoService(new MantenimientoRepository(f)));
-            Poner("Auditoria", new AuditoriaService(new AuditoriaRepository(f)));
-            Poner("Session", session);
-            Poner("Laboratorio", new LaboratorioService(new LaboratorioRepository(f), usuariosRepo, session));
-            Poner("Recetas", new RecetaService(new RecetaRepository(f), usuariosRepo, session));
-            s.ServiciosVet.AsegurarCatalogoInicial();
-            return s;
         }
     }
 }

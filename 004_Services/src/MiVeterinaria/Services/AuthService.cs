@@ -44,6 +44,13 @@ namespace MiVeterinaria.Services
             return u;
         }
 
+        /// <summary>Until when the account is locked, or null; lets sign-in say why it was refused.</summary>
+        public DateTime? BloqueadaHasta(string nombreUsuario)
+        {
+            var u = _usuarios.ObtenerPorNombreUsuario(nombreUsuario);
+            return u?.BloqueadoHasta > DateTime.Now ? u.BloqueadoHasta : null;
+        }
+
         public HashSet<string> ObtenerPermisos(int usuarioId) => _usuarios.ObtenerPermisos(usuarioId);
 
         public static void ValidarPasswordNueva(string password)

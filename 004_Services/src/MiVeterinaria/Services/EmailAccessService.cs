@@ -82,23 +82,16 @@ namespace MiVeterinaria.Services
         }
 
         /// <summary>
-        /// Sets a new password for the user once the server confirms the recovery code, clears its
-        /// lock, tells the owner and returns the signed-in user.
+        /// Checks the recovery code with the server for an active user and tells the owner. The new
+        /// password is then set through PasswordRecoveryService.
         /// </summary>
-        public Usuario Recover(string usuario, string code, string nuevaPassword)
+        public void VerifyRecovery(string usuario, string code)
         {
             if (!RecoveryEnabled) throw new InvalidOperationException("La recuperación de acceso no está activada en este equipo.");
-            AuthService.ValidarPasswordNueva(nuevaPassword);
-            var usuarios = new UsuarioRepository(factory);
-            var u = usuarios.ObtenerPorNombreUsuario((usuario ?? "").Trim());
+            var u = new UsuarioRepository(factory).ObtenerPorNombreUsuario((usuario ?? "").Trim());
             if (u == null || !u.Activo) throw new ArgumentException("Ese usuario no existe o está desactivado.");
             Call("verificar", "recuperacion", RecoveryEmail, (code ?? "").Trim());
-            string hash, salt;
-            PasswordHasher.CrearHash(nuevaPassword, out hash, out salt);
-            usuarios.CambiarPassword(u.Id, hash, salt);
-            usuarios.ReiniciarIntentos(u.Id);
-            Queue(RecoveryEmail, "Se restableció una contraseña", "La contraseña del usuario " + u.NombreUsuario + " se restableció en el equipo " + machine + " el " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ". Si no fuiste tú, revisa el acceso de tus equipos.");
-            return auth.Login(u.NombreUsuario, nuevaPassword);
+            Queue(RecoveryEmail, "Se restableció una contraseña", "Se autorizó restablecer la contraseña del usuario " + u.NombreUsuario + " en el equipo " + machine + " el " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ". Si no fuiste tú, revisa el acceso de tus equipos.");
         }
 
         /// <summary>

@@ -19,16 +19,22 @@ namespace MiVeterinaria.Services
         private readonly TransferRepository repo;
         private readonly ITransferClient client;
         private readonly Func<TransferConnection> connection;
-        private readonly bool isPrimary;
+        private readonly bool primaryAtStart;
         private readonly AppSession session;
         private int running;
         private DateTime? lastSyncUtc;
         private string lastError;
         private List<TransferPeer> peers = new List<TransferPeer>();
 
+        /// <summary>
+        /// The primary when the program started, or since: a link made later (the first-run
+        /// wizard links only from the computer that keeps the data) counts without a restart.
+        /// </summary>
+        private bool isPrimary => primaryAtStart || connection() != null;
+
         public TransferService(IDbConnectionFactory factory, ITransferClient client, Func<TransferConnection> connection, bool isPrimary, AppSession session)
         {
-            repo = new TransferRepository(factory); this.client = client; this.connection = connection; this.isPrimary = isPrimary; this.session = session;
+            repo = new TransferRepository(factory); this.client = client; this.connection = connection; primaryAtStart = isPrimary; this.session = session;
         }
 
         public TransferStatus State()
