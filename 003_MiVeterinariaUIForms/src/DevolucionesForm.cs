@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using MiVeterinaria.Core.Dtos;
 using MiVeterinaria.Core.Models;
 
 namespace MiVeterinaria.UI.Forms
@@ -16,12 +14,11 @@ namespace MiVeterinaria.UI.Forms
     public class DevolucionesForm : Form
     {
         private readonly AppServices _s;
-        private DateTimePicker _dtDesde, _dtHasta;
-        private TextBox _txtFolio, _txtMotivo;
-        private DataGridView _grid, _detalle;
+        private readonly BuscadorTickets _buscador;
+        private TextBox _txtMotivo;
+        private DataGridView _detalle;
         private CheckBox _chkReintegrar;
         private Label _lblPagos;
-        private List<VentaResumen> _datos = new List<VentaResumen>();
         private Venta _venta;
 
         public DevolucionesForm(AppServices s)
@@ -34,37 +31,19 @@ namespace MiVeterinaria.UI.Forms
             var header = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = UiTheme.Header };
             header.Controls.Add(new Label { Text = "  Devoluciones y cancelación de ventas", Dock = DockStyle.Fill, ForeColor = Color.White, Font = UiTheme.FuenteTitulo, TextAlign = ContentAlignment.MiddleLeft });
 
-            var filtros = new Panel { Dock = DockStyle.Top, Height = 56 };
-            filtros.Controls.Add(new Label { Text = "Del:", Left = 12, Top = 18, Width = 34 });
-            _dtDesde = new DateTimePicker { Left = 48, Top = 14, Width = 120, Format = DateTimePickerFormat.Short, Value = DateTime.Today };
-            filtros.Controls.Add(new Label { Text = "al:", Left = 178, Top = 18, Width = 28 });
-            _dtHasta = new DateTimePicker { Left = 208, Top = 14, Width = 120, Format = DateTimePickerFormat.Short, Value = DateTime.Today };
-            filtros.Controls.Add(new Label { Text = "Folio:", Left = 344, Top = 18, Width = 48 });
-            _txtFolio = new TextBox { Left = 394, Top = 14, Width = 160 };
-            _txtFolio.KeyDown += (_, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; Cargar(); } };
-            var btnBuscar = new Button { Text = "Buscar", Left = 566, Top = 10, Width = 120 }; UiTheme.EstiloBoton(btnBuscar, UiTheme.Acento); btnBuscar.Height = 36;
-            btnBuscar.Click += (_, __) => Cargar();
-            filtros.Controls.AddRange(new Control[] { _dtDesde, _dtHasta, _txtFolio, btnBuscar });
-
-            _grid = new DataGridView { Dock = DockStyle.Fill };
-            UiTheme.EstiloGrid(_grid);
-            _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
-            _grid.Columns.Add(Col("Folio", "Folio", 130));
-            _grid.Columns.Add(Col("Fecha", "Fecha", 150));
-            _grid.Columns.Add(Col("Cajero", "Cajero", 200, fill: true));
-            _grid.Columns.Add(Col("Total", "Total", 130, right: true));
-            _grid.Columns.Add(Col("Estado", "Estado", 120));
-            _grid.SelectionChanged += (_, __) => MostrarDetalle();
+            _buscador = new BuscadorTickets(s);
+            _buscador.Grid.SelectionChanged += (_, __) => MostrarDetalle();
+            _buscador.Cargado += MostrarDetalle;
 
             // Lines and payments of the selected ticket.
             var abajo = new Panel { Dock = DockStyle.Bottom, Height = 330 };
             _detalle = new DataGridView { Dock = DockStyle.Fill };
             UiTheme.EstiloGrid(_detalle);
             _detalle.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
-            _detalle.Columns.Add(Col("Concepto", "Concepto", 300, fill: true));
-            _detalle.Columns.Add(Col("Cant", "Cant.", 80, right: true));
-            _detalle.Columns.Add(Col("Precio", "Precio", 120, right: true));
-            _detalle.Columns.Add(Col("Importe", "Importe", 130, right: true));
+            _detalle.Columns.Add(BuscadorTickets.Col("Concepto", "Concepto", 300, fill: true));
+            _detalle.Columns.Add(BuscadorTickets.Col("Cant", "Cant.", 80, right: true));
+            _detalle.Columns.Add(BuscadorTickets.Col("Precio", "Precio", 120, right: true));
+            _detalle.Columns.Add(BuscadorTickets.Col("Importe", "Importe", 130, right: true));
             _lblPagos = new Label { Dock = DockStyle.Top, Height = 50, Padding = new Padding(12, 6, 12, 0), ForeColor = UiTheme.Texto };
 
             var cancelar = new Panel { Dock = DockStyle.Bottom, Height = 120 };
@@ -80,39 +59,14 @@ namespace MiVeterinaria.UI.Forms
             CancelButton = btnCerrar;
 
             abajo.Controls.Add(_detalle); abajo.Controls.Add(_lblPagos); abajo.Controls.Add(cancelar);
-            Controls.Add(_grid); Controls.Add(abajo); Controls.Add(filtros); Controls.Add(header);
+            Controls.Add(_buscador.Grid); Controls.Add(abajo); Controls.Add(_buscador.Filtros); Controls.Add(header);
             UiTheme.AjustarAlMonitor(this);
-            Cargar();
-        }
-
-        private void Cargar()
-        {
-            try
-            {
-                var folio = _txtFolio.Text.Trim();
-                _datos = _s.Ventas.ListarTickets(_dtDesde.Value, _dtHasta.Value)
-                    .Where(v => folio.Length == 0 || (v.Folio ?? "").IndexOf(folio, StringComparison.OrdinalIgnoreCase) >= 0)
-                    .ToList();
-            }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "Mi Veterinaria", MessageBoxButtons.OK, MessageBoxIcon.Warning); _datos = new List<VentaResumen>(); }
-            _grid.Rows.Clear();
-            foreach (var v in _datos)
-            {
-                int i = _grid.Rows.Add(v.Folio, v.Fecha.ToString("dd/MM/yyyy HH:mm"), v.UsuarioNombre, UiTheme.Money(v.Total), v.Estado);
-                if (v.Estado == "cancelada") _grid.Rows[i].DefaultCellStyle.ForeColor = UiTheme.Peligro;
-            }
-            MostrarDetalle();
-        }
-
-        private VentaResumen Sel()
-        {
-            int i = _grid.CurrentRow == null ? -1 : _grid.CurrentRow.Index;
-            return (i < 0 || i >= _datos.Count) ? null : _datos[i];
+            _buscador.Cargar();
         }
 
         private void MostrarDetalle()
         {
-            var r = Sel();
+            var r = _buscador.Seleccionado;
             try { _venta = r == null ? null : _s.Ventas.ObtenerPorId(r.Id); }
             catch (Exception ex) { _venta = null; MessageBox.Show(ex.Message, "Mi Veterinaria", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             _detalle.Rows.Clear();
@@ -154,16 +108,7 @@ namespace MiVeterinaria.UI.Forms
                 _txtMotivo.Clear();
             }
             catch (Exception ex) { MessageBox.Show(ex.Message, "Mi Veterinaria", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-            Cargar();
-        }
-
-        private static DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false, bool right = false)
-        {
-            // Not sortable: row i must keep matching _datos[i].
-            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
-            if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
-            if (right) c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
-            return c;
+            _buscador.Cargar();
         }
     }
 }
