@@ -1,8 +1,5 @@
 using System;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Runtime.Serialization;
-using Kodomo.Access;
 using MiVeterinaria.Data;
 
 namespace MiVeterinaria.Services
@@ -13,29 +10,13 @@ namespace MiVeterinaria.Services
     /// </summary>
     public sealed class EmailAccessClient
     {
-        static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) };
         readonly string baseAddress;
 
         /// <summary>Without an address, ServidoresNube.Nube + "/veterinaria-local-acceso/api/v1/", read on each request.</summary>
         public EmailAccessClient(string baseAddress = null) { this.baseAddress = baseAddress; }
 
-        public AccessSignedReply Send(string route, AccessRequest request)
-        {
-            var uri = new Uri(new Uri(baseAddress ?? ServidoresNube.Nube + "/veterinaria-local-acceso/api/v1/"), route);
-            if (uri.Scheme != "https" && !(uri.IsLoopback && uri.Scheme == "http")) throw new InvalidOperationException("El acceso por correo requiere HTTPS.");
-            using (var content = new ByteArrayContent(WireJson.Encode(request)))
-            {
-                content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                using (var response = Http.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult())
-                {
-                    var body = response.Content.ReadAsByteArrayAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                    AccessSignedReply reply = null;
-                    try { reply = WireJson.Decode<AccessSignedReply>(body); } catch (SerializationException) { } catch (FormatException) { }
-                    if (!response.IsSuccessStatusCode) throw new InvalidOperationException(reply?.Message ?? "El servicio de acceso respondió " + (int)response.StatusCode + ".");
-                    return reply ?? throw new InvalidOperationException("El servicio de acceso no devolvió una respuesta válida.");
-                }
-            }
-        }
+        public AccessSignedReply Send(string route, AccessRequest request) =>
+            NubeHttp.Post<AccessRequest, AccessSignedReply>(baseAddress ?? ServidoresNube.Nube + "/veterinaria-local-acceso/api/v1/", route, request, r => r.Message, "acceso", "El acceso por correo requiere HTTPS.", m => new InvalidOperationException(m));
     }
 
     /// <summary>Body of every access request. Purpose is "cuenta" (owner verification) or "recuperacion" (sign-in).</summary>

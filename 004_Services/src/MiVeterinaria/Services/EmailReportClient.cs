@@ -1,8 +1,5 @@
 using System;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Runtime.Serialization;
-using Kodomo.Access;
 using Kodomo.Access.Reports;
 using MiVeterinaria.Data;
 
@@ -11,29 +8,13 @@ namespace MiVeterinaria.Services
     /// <summary>Posts signed report requests to the reports service ("registro", "envios").</summary>
     public sealed class EmailReportClient
     {
-        static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) };
         readonly string baseAddress;
 
         /// <summary>Without an address, ServidoresNube.Nube + "/veterinaria-local-informes/api/v1/", read on each request.</summary>
         public EmailReportClient(string baseAddress = null) { this.baseAddress = baseAddress; }
 
-        public EmailReportReply Send(string route, SignedRequest request)
-        {
-            var uri = new Uri(new Uri(baseAddress ?? ServidoresNube.Nube + "/veterinaria-local-informes/api/v1/"), route);
-            if (uri.Scheme != "https" && !(uri.IsLoopback && uri.Scheme == "http")) throw new EmailReportException("Los informes por correo requieren HTTPS.");
-            using (var content = new ByteArrayContent(WireJson.Encode(request)))
-            {
-                content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                using (var response = Http.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult())
-                {
-                    var body = response.Content.ReadAsByteArrayAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                    EmailReportReply reply = null;
-                    try { reply = WireJson.Decode<EmailReportReply>(body); } catch (SerializationException) { } catch (FormatException) { }
-                    if (!response.IsSuccessStatusCode) throw new EmailReportException(reply?.Message ?? "El servicio de informes respondió " + (int)response.StatusCode + ".");
-                    return reply ?? throw new EmailReportException("El servicio de informes no devolvió una respuesta válida.");
-                }
-            }
-        }
+        public EmailReportReply Send(string route, SignedRequest request) =>
+            NubeHttp.Post<SignedRequest, EmailReportReply>(baseAddress ?? ServidoresNube.Nube + "/veterinaria-local-informes/api/v1/", route, request, r => r.Message, "informes", "Los informes por correo requieren HTTPS.", m => new EmailReportException(m));
     }
 
     [DataContract]
