@@ -12,6 +12,7 @@ using Kodomo.Access;
 using Kodomo.Access.Backups;
 using MiVeterinaria.Core.Interfaces;
 using MiVeterinaria.Data;
+using MiVeterinaria.Data.Repositories;
 using MiVeterinaria.Licensing;
 
 namespace MiVeterinaria.Services
@@ -44,9 +45,10 @@ namespace MiVeterinaria.Services
         { this.factory = factory; data = dataDirectory; version = appVersion; localData = isLocalData; this.baseAddress = baseAddress; }
 
         /// <summary>The link, or null when this database is not linked (or its device was replaced).</summary>
-        public CloudReply State()
+        public CloudReply State() => State(Read());
+
+        static CloudReply State(Dictionary<string, string> k)
         {
-            var k = Read();
             if (string.IsNullOrEmpty(Get(k, TokenKey)) || string.IsNullOrEmpty(Get(k, BranchKey)) || Get(k, MachineKey) != Equipo.Value) return null;
             int generacion; int.TryParse(Get(k, GenerationKey), out generacion);
             return new CloudReply
@@ -59,7 +61,7 @@ namespace MiVeterinaria.Services
         public bool IsPrimary => localData && State() != null;
         internal bool LocalData => localData;
         /// <summary>The owner (normalized email) this link was made with; null when not linked.</summary>
-        public string BoundAccount => State() == null ? null : Get(Read(), OwnerKey);
+        public string BoundAccount { get { var k = Read(); return State(k) == null ? null : Get(k, OwnerKey); } }
 
         /// <summary>
         /// True while this machine is the linked primary. The report proof, when there is one, is
@@ -88,7 +90,7 @@ namespace MiVeterinaria.Services
             string carpeta = null;
             try
             {
-                var s = State(); var k = Read(); var hoy = DateTime.Now.ToString("yyyy-MM-dd");
+                var k = Read(); var s = State(k); var hoy = DateTime.Now.ToString("yyyy-MM-dd");
                 if (!localData || s == null || Get(k, BackupKey) != "1" || Get(k, ConfirmedKey) == hoy || DateTime.UtcNow < reintento) return;
                 carpeta = Path.Combine(Path.GetTempPath(), "mivet-nube-" + Guid.NewGuid().ToString("N"));
                 var zip = new BackupPackageService(data).Create(carpeta, new BackupPackageManifest { AccountId = s.AccountId, BusinessId = s.Branch.BusinessId, BranchId = s.Branch.Id, DatabaseId = s.Branch.DatabaseId });
@@ -206,15 +208,7 @@ namespace MiVeterinaria.Services
 
         static string Get(Dictionary<string, string> k, string clave) { string v; return k.TryGetValue(clave, out v) ? v : null; }
 
-        void Save(Dictionary<string, string> valores)
-        {
-            using (var c = factory.CreateOpenConnection())
-            using (var t = c.BeginTransaction())
-            {
-                foreach (var v in valores) c.Execute("INSERT OR REPLACE INTO configuracion(clave, valor) VALUES(@clave, @valor)", new { clave = v.Key, valor = v.Value ?? "" }, t);
-                t.Commit();
-            }
-        }
+        void Save(Dictionary<string, string> valores) => new ConfiguracionRepository(factory).GuardarVarios(valores.ToDictionary(v => v.Key, v => v.Value ?? ""));
     }
 
     [DataContract]
