@@ -185,7 +185,7 @@ namespace MiVeterinaria.UI.Forms
             centro.Controls.Add(_grid); centro.Controls.Add(_resumen); centro.Controls.Add(botones);
             Controls.Add(centro); Controls.Add(barra); Controls.Add(header);
 
-            Consultar();
+            Shown += (_, __) => Consultar();
         }
 
         private void Consultar()

@@ -90,7 +90,7 @@ namespace MiVeterinaria.UI.Forms
 
             // Disposes whatever photo the background load left in the PictureBox.
             FormClosed += (_, __) => { try { if (_foto.Image != null) { _foto.Image.Dispose(); _foto.Image = null; } } catch { } };
-            if (!string.IsNullOrEmpty(m.FotoHash)) CargarFotoAsync(m.FotoHash);
+            if (!string.IsNullOrEmpty(m.FotoHash)) Shown += (_, __) => CargarFotoAsync(m.FotoHash);
         }
 
         private void CargarFotoAsync(string hash)

@@ -90,7 +90,7 @@ namespace MiVeterinaria.UI.Forms
             AplicarModo();
             MostrarRegistro();
             // Consulta viva al servidor para traer la suscripción más reciente.
-            if (_s.Sync.EstaConfigurado) ConsultarEstadoAsync();
+            if (_s.Sync.EstaConfigurado) Shown += (_, __) => ConsultarEstadoAsync();
         }
 
         /// <summary>

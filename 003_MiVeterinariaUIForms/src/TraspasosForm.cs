@@ -59,9 +59,9 @@ namespace MiVeterinaria.UI.Forms
             }
             else
             {
-                // This runs on a background thread. The form opens while branches are still being
-                // fetched.
-                CargarDestinosAsync();
+                // This runs on a background thread, started once the window is shown so that its
+                // handle exists when the branches come back.
+                Shown += (sender, e) => CargarDestinosAsync();
             }
             // History is read locally, so it shows even when sync is not configured.
             CargarHistorial();
