@@ -30,7 +30,7 @@ namespace MiVeterinaria.UI
                 if (!licencia.Estado().PuedeUsar) return;
             }
 
-            bool agregarSucursal = false;
+            bool agregarSucursal = false, recuperada = false;
             if (!File.Exists(AppPaths.DatabasePath))
                 using (var eleccion = new InstallationChoiceForm())
                 {
@@ -40,6 +40,7 @@ namespace MiVeterinaria.UI
                         using (var recuperar = new RecuperarSucursalForm())
                             if (recuperar.ShowDialog() != DialogResult.OK) return;
                     agregarSucursal = eleccion.AddBranch;
+                    recuperada = eleccion.Recover;
                 }
 
             AppServices s;
@@ -56,7 +57,7 @@ namespace MiVeterinaria.UI
                         if (asistente.ShowDialog() != DialogResult.OK || !s.Session.Autenticado) return;
                 }
                 else if (!IniciarSesion(s)) return;
-                Avisos(s, primeraVez);
+                Avisos(s, primeraVez || recuperada);
                 while (true)
                 {
                     var principal = new ConsultasForm(s);
