@@ -63,15 +63,11 @@ namespace MiVeterinaria.UI.Forms
             var pie = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(8), FlowDirection = FlowDirection.RightToLeft };
             var cerrar = new Button { Text = "Cerrar", Width = 130, Margin = new Padding(4), DialogResult = DialogResult.Cancel };
             var guardar = new Button { Text = "Guardar", Width = 150, Margin = new Padding(4) };
-            var todos = new Button { Text = "Todo como el rol", Width = 190, Margin = new Padding(4) };
             UiTheme.EstiloBoton(cerrar, UiTheme.TextoSuave);
             UiTheme.EstiloBoton(guardar, null);
-            UiTheme.EstiloBoton(todos, UiTheme.Acento);
             guardar.Click += (o, e) => Guardar();
-            todos.Click += (o, e) => { foreach (DataGridViewRow r in _grid.Rows) r.Cells["Usuario"].Value = ComoRol; };
             pie.Controls.Add(cerrar);
             pie.Controls.Add(guardar);
-            pie.Controls.Add(todos);
             CancelButton = cerrar;
 
             Controls.Add(_grid);

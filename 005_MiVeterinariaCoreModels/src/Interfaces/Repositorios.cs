@@ -26,12 +26,10 @@ namespace MiVeterinaria.Core.Interfaces
     public interface IAuditoriaRepository
     {
         void Registrar(Auditoria a);
-        List<Auditoria> Listar(int limite);
     }
 
     public interface IConfiguracionRepository
     {
-        string Obtener(string clave);
         Dictionary<string, string> ObtenerTodos();
         void Guardar(string clave, string valor);
         void GuardarVarios(IDictionary<string, string> valores);

@@ -12,7 +12,6 @@ namespace Kodomo.Access.Reports
         /// <summary>Public exponent, base64.</summary>
         string Exponent { get; }
         string ClientId { get; }
-        string InstallationId { get; }
         SignedRequest Sign<T>(string operation, T payload);
     }
 }

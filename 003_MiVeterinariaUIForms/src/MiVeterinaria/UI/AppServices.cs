@@ -360,7 +360,7 @@ namespace MiVeterinaria.UI
             Nube.AfterPrimaryReplacement = Informes.RetireForCloudTransfer;
             Informes.AfterVerified = () => Nube.EnsureReportPrimary();
             CuentaCompartida = new MiVeterinaria.Services.AccountServicesService(Factory, Session, Auth, Config, CorreoAcceso, Informes, Nube, null, (user, detail) => Auditoria.Registrar(user, "autorizacion", null, null, detail));
-            CuentaCompartida.AccountVerified = (owner, mask) => CuentaNube.Remember(owner, mask);
+            CuentaCompartida.AccountVerified = (owner, mask) => CuentaNube.Remember(owner);
             // The interval is 30 seconds. A Windows Forms timer ticks on the UI thread, so
             // FlushNotifications runs there while the reports and cloud work run on the thread
             // pool.

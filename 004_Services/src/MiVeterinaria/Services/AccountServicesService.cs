@@ -13,8 +13,6 @@ namespace MiVeterinaria.Services
     /// </summary>
     public interface IAccountServicesFlow
     {
-        /// <summary>Raised after a code is verified: (owner, masked email).</summary>
-        Action<string, string> AccountVerified { get; set; }
         /// <summary>The verified owner (normalized email), or null.</summary>
         string Owner { get; }
         string OwnerMask { get; }
@@ -25,7 +23,6 @@ namespace MiVeterinaria.Services
         /// <summary>Checks the code mailed by RequestCode; returns the owner.</summary>
         string VerifyCode(string code);
         IReadOnlyList<CloudBusiness> ListBusinesses();
-        IReadOnlyList<CloudBranchSummary> ListBranches(string businessId);
         /// <summary>
         /// purpose "existing": business and branch are ids; "new-business": both are new names;
         /// "new-branch": business id and a new branch name. Makes this machine the branch's primary.
@@ -87,9 +84,6 @@ namespace MiVeterinaria.Services
         }
 
         public IReadOnlyList<CloudBusiness> ListBusinesses() => cloud.Businesses(Token());
-
-        public IReadOnlyList<CloudBranchSummary> ListBranches(string businessId) =>
-            (ListBusinesses().FirstOrDefault(b => b.Id == businessId) ?? throw new ArgumentException("Elige un negocio de tu cuenta.")).Branches ?? new List<CloudBranchSummary>();
 
         public CloudReply Link(string business, string branch, string purpose, string localPassword)
         {

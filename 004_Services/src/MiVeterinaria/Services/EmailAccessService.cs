@@ -47,13 +47,6 @@ namespace MiVeterinaria.Services
             return e;
         }
 
-        /// <summary>The address for display: "an***@correo.com".</summary>
-        public static string Mask(string email)
-        {
-            int at = email.IndexOf('@');
-            return email.Substring(0, Math.Min(at, at > 2 ? 2 : 1)) + "***" + email.Substring(at);
-        }
-
         public string RecoveryEmail => config.GetBool(RecoveryKey, false) ? config.Get(EmailKey, "") : "";
         public bool RecoveryEnabled => RecoveryEmail.Length > 0;
 

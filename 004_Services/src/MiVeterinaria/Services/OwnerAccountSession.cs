@@ -10,15 +10,14 @@ namespace MiVeterinaria.Services
     public sealed class OwnerAccountSession
     {
         readonly AppSession session; readonly Func<string> boundAccount;
-        string owner, mask; int revision;
+        string owner; int revision;
 
         public OwnerAccountSession(AppSession session, Func<string> boundAccount) { this.session = session; this.boundAccount = boundAccount; }
 
-        public void Remember(string owner, string mask) { lock (this) { this.owner = owner; this.mask = mask; revision = session.Revision; } }
+        public void Remember(string owner) { lock (this) { this.owner = owner; revision = session.Revision; } }
 
         /// <summary>The remembered owner (normalized email), or null.</summary>
         public string Owner { get { lock (this) return Valid() ? owner : null; } }
-        public string Mask { get { lock (this) return Valid() ? mask : null; } }
 
         bool Valid()
         {
