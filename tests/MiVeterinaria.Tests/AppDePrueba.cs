@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.ExceptionServices;
+using System.Text;
 using System.Threading;
 using MiVeterinaria.Core.Models;
 using MiVeterinaria.Data.Repositories;
@@ -64,6 +66,28 @@ namespace MiVeterinaria.Tests
             Poner("CorreoAcceso", new EmailAccessService(f, auth, session, config, new EmailAccessClient(), "EQUIPO-PRUEBA", MiVeterinaria.Licensing.ServerKeySettings.RsaModulus, MiVeterinaria.Licensing.ServerKeySettings.RsaExponent, MiVeterinaria.Licensing.ServerKeySettings.Fingerprint));
             s.ServiciosVet.AsegurarCatalogoInicial();
             return s;
+        }
+
+        // The owner made by the first-run setup and signed in, as the start leaves her.
+        public static AppServices ConDuena(BaseDePrueba db)
+        {
+            var s = Crear(db);
+            new FirstRunService(db.Factory).Completar("Dueña de prueba", "duena", "Clave-1234", "Veterinaria de prueba", "Calle 1", "555");
+            s.Config.Recargar();
+            var duena = s.Auth.Login("duena", "Clave-1234");
+            s.Session.Iniciar(duena, s.Auth.ObtenerPermisos(duena.Id));
+            return s;
+        }
+
+        // The text of a PDF, read by poppler's pdftotext.
+        public static string TextoPdf(string ruta)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("pdftotext", "\"" + ruta + "\" -") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 }))
+            {
+                var texto = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return texto;
+            }
         }
 
         // WinForms needs a single-threaded apartment; a screen that opens a modal message box

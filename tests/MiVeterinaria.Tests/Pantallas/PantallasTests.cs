@@ -19,8 +19,6 @@ namespace MiVeterinaria.Tests.Pantallas
 {
     public class PantallasTests
     {
-        private const string Password = "Clave-1234";
-
         // Under Xvfb, with the owner signed in and a register open, every screen of issue 7 is
         // built, shown, pumped once and closed. A screen that asks for a missing table, column,
         // setting or file fails here.
@@ -34,11 +32,8 @@ namespace MiVeterinaria.Tests.Pantallas
         {
             using (var db = new BaseDePrueba())
             {
-                var s = AppDePrueba.Crear(db);
-                new FirstRunService(db.Factory).Completar("Dueña de prueba", "duena", Password, "Veterinaria de prueba", "Calle 1", "555");
-                s.Config.Recargar();
-                var duena = s.Auth.Login("duena", Password);
-                s.Session.Iniciar(duena, s.Auth.ObtenerPermisos(duena.Id));
+                var s = AppDePrueba.ConDuena(db);
+                var duena = s.Session.UsuarioActual;
                 s.Session.CajaActual = s.Caja.AbrirCaja(duena.Id, 500m);
                 // Backups go to the test folder, never to the machine's data folder.
                 var respaldos = Path.Combine(db.Carpeta, "respaldos");
