@@ -216,6 +216,8 @@ namespace MiVeterinaria.UI.Forms
         {
             _btn.Enabled = true;
             _grid.Rows.Clear();
+            // null: the server could not be reached or answered with an error.
+            if (datos == null) { _resumen.ForeColor = UiTheme.Peligro; _resumen.Text = "No se pudo consultar el servidor de sincronización."; return; }
             string sim = _s.Config.MonedaSimbolo;
             var porSuc = new Dictionary<string, decimal>();
             var tickSuc = new Dictionary<string, int>();

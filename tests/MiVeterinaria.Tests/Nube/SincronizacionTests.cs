@@ -65,6 +65,10 @@ namespace MiVeterinaria.Tests.Nube
             {
                 matriz.Producto("7501", 10m);
                 var destino = Assert.Single(matriz.Sync.ObtenerSucursalesRed());
+                // Two lines of the same product, each within stock but not together, send nothing.
+                Assert.Throws<InvalidOperationException>(() => matriz.Traspasos.Crear(destino.Key, destino.Value,
+                    new List<TraspasoItemLocal> { new TraspasoItemLocal { Codigo = "7501", Cantidad = 6m }, new TraspasoItemLocal { Codigo = "7501", Cantidad = 6m } }, "", matriz.Usuario));
+                Assert.Equal(10m, matriz.Existencia("7501"));
                 string folio = matriz.Traspasos.Crear(destino.Key, destino.Value, new List<TraspasoItemLocal> { new TraspasoItemLocal { Codigo = "7501", Cantidad = 4m } }, "", matriz.Usuario);
                 matriz.Sincronizar();
                 centro.Sincronizar();

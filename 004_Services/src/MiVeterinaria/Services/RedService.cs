@@ -30,7 +30,7 @@ namespace MiVeterinaria.Services
             return "(no disponible)";
         }
 
-        /// <summary>Comparte la carpeta local de datos en la red del local y habilita en el Firewall las reglas de carpetas compartidas (solo en la PC principal, donde está la base, sin contraseña).</summary>
+        /// <summary>Comparte la carpeta local de datos en la red del local y habilita en el Firewall las reglas de carpetas compartidas (solo en la PC principal, donde está la base, para los usuarios con cuenta, no para invitados ni anónimos).</summary>
         public ResultadoRed ConfigurarComoServidor()
         {
             var r = new ResultadoRed();
@@ -39,11 +39,11 @@ namespace MiVeterinaria.Services
                 string carpeta = AppPaths.CarpetaDatosLocal;
                 Directory.CreateDirectory(carpeta);
 
-                string cuenta = CuentaTodos();
+                string cuenta = CuentaAutenticados();
                 string salida;
-                // 1) Permisos NTFS a nivel de carpeta y todo lo que cuelgue: Everyone = Modificar
-                Ejecutar("icacls", "\"" + carpeta + "\" /grant *S-1-1-0:(OI)(CI)M /Q", out salida);
-                // 2) Quitar el recurso compartido si ya existía y compartirlo de nuevo con permiso de cambio para Todos
+                // 1) Permisos NTFS a nivel de carpeta y todo lo que cuelgue: Usuarios autenticados = Modificar
+                Ejecutar("icacls", "\"" + carpeta + "\" /grant *S-1-5-11:(OI)(CI)M /Q", out salida);
+                // 2) Quitar el recurso compartido si ya existía y compartirlo de nuevo con permiso de cambio para los usuarios autenticados
                 Ejecutar("net", "share " + NombreRecurso + " /delete /y", out salida);
                 int cod = Ejecutar("net", "share " + NombreRecurso + "=\"" + carpeta + "\" /GRANT:\"" + cuenta + "\",CHANGE /REMARK:\"Datos de Mi Veterinaria\"", out salida);
                 if (cod != 0)
@@ -94,14 +94,14 @@ namespace MiVeterinaria.Services
             }
         }
 
-        private static string CuentaTodos()
+        private static string CuentaAutenticados()
         {
             try
             {
-                var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);   // S-1-1-0
-                return ((NTAccount)sid.Translate(typeof(NTAccount))).Value;          // "Todos" (español) / "Everyone" (inglés)
+                var sid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);   // S-1-5-11
+                return ((NTAccount)sid.Translate(typeof(NTAccount))).Value;          // "NT AUTHORITY\Usuarios autentificados" / "NT AUTHORITY\Authenticated Users"
             }
-            catch { return "Everyone"; }
+            catch { return "Authenticated Users"; }
         }
 
         private static int Ejecutar(string exe, string args, out string salida)
@@ -112,8 +112,9 @@ namespace MiVeterinaria.Services
                 var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 using (var p = Process.Start(psi))
                 {
-                    salida = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                    var so = p.StandardOutput.ReadToEndAsync(); var se = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(20000)) { try { p.Kill(); } catch { } return -1; }
+                    salida = so.Result + se.Result;
                     return p.ExitCode;
                 }
             }

@@ -624,7 +624,7 @@ namespace MiVeterinaria.Services
                     }
                 }
             }
-            catch { }
+            catch { return null; }
             return resultado;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MiVeterinaria.Core.Interfaces;
 using MiVeterinaria.Core.Models;
 namespace MiVeterinaria.Services
@@ -17,8 +18,9 @@ namespace MiVeterinaria.Services
             if(string.IsNullOrWhiteSpace(destinoId))throw new InvalidOperationException("Elige la sucursal destino.");
             var validos=new List<KeyValuePair<Producto,TraspasoItemLocal>>();
             // Null items and non-positive quantities are skipped silently. A missing product or
-            // short stock aborts before any stock or counter changes.
-            foreach(var i in items??new List<TraspasoItemLocal>()){if(i==null||i.Cantidad<=0)continue;var p=_productos.ObtenerPorCodigo(i.Codigo);if(p==null)throw new InvalidOperationException("Producto no encontrado: "+i.Codigo);if(p.Existencia<i.Cantidad)throw new InvalidOperationException("Stock insuficiente de "+p.Nombre+" (hay "+p.Existencia+").");validos.Add(new KeyValuePair<Producto,TraspasoItemLocal>(p,i));}
+            // short stock, counting every line of the same product, aborts before any stock or
+            // counter changes.
+            foreach(var i in items??new List<TraspasoItemLocal>()){if(i==null||i.Cantidad<=0)continue;var p=_productos.ObtenerPorCodigo(i.Codigo);if(p==null)throw new InvalidOperationException("Producto no encontrado: "+i.Codigo);if(p.Existencia<i.Cantidad+validos.Where(v=>v.Key.Id==p.Id).Sum(v=>v.Value.Cantidad))throw new InvalidOperationException("Stock insuficiente de "+p.Nombre+" (hay "+p.Existencia+").");validos.Add(new KeyValuePair<Producto,TraspasoItemLocal>(p,i));}
             if(validos.Count==0)throw new InvalidOperationException("Agrega al menos un producto con cantidad.");
             // For example, a stored counter of 7 gives "TRAS-00007" and saves 8. The counter is
             // saved before stock is moved. Past 99999 the number grows beyond five digits.
