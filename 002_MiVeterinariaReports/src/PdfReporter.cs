@@ -83,10 +83,11 @@ namespace MiVeterinaria.Reports
         internal void Gap(double amount = 8) { y = Math.Min(Bottom, y + amount); }
         internal void Ensure(double height) { if (y + height > Bottom) NewPage(); }
         /// <summary>
-        /// Requiring 50 points keeps a heading from being left alone at the bottom of a page
-        /// without the content that follows it.
+        /// Requiring 74 points (about 28 for the gaps and heading, 46 for a table header with its
+        /// first row) keeps a heading from being left alone at the bottom of a page without the
+        /// content that follows it.
         /// </summary>
-        internal void Section(string text) { Ensure(50); Gap(8); Text(text, Heading); Gap(3); }
+        internal void Section(string text) { Ensure(74); Gap(8); Text(text, Heading); Gap(3); }
         internal void Field(string label, string value)
         {
             // A blank value suppresses its label as well, so optional fields simply disappear.
