@@ -84,7 +84,7 @@ namespace MiVeterinaria.UI.Forms
             _btnSync.Enabled = false; _aviso.ForeColor = UiTheme.TextoSuave; _aviso.Text = "⏳ Sincronizando…";
             // The sync runs off the UI thread and marshals its UI updates back with BeginInvoke.
             // The handle check and the catch cover the form being closed before the sync ends.
-            var t = new System.Threading.Thread(() => { _s.Sync.SincronizarAhora(); try { if (IsHandleCreated) BeginInvoke(new Action(() => { _btnSync.Enabled = true; Cargar(); })); } catch { } });
+            var t = new System.Threading.Thread(() => { var r = _s.Sync.SincronizarAhora(); try { if (IsHandleCreated) BeginInvoke(new Action(() => { _btnSync.Enabled = true; Cargar(); if (!r.Ok) { _aviso.ForeColor = UiTheme.Peligro; _aviso.Text = r.Mensaje; } })); } catch { } });
             // A background thread does not keep the process alive after the app exits.
             t.IsBackground = true; t.Start();
         }

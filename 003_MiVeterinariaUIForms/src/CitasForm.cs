@@ -229,7 +229,7 @@ public class CitasForm : Form
 
     private static DataGridViewTextBoxColumn Col(string n, string h, int w, bool fill = false)
     {
-        var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w };
+        var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
         if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         return c;
     }

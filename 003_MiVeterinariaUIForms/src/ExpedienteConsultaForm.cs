@@ -109,9 +109,10 @@ public class ExpedienteConsultaForm : Form
         s = (s ?? "").Trim();
         if (s.Length == 0) return null;
         // The current culture is tried first, matching how Cargar formats the values. The
-        // invariant culture is the fallback.
-        if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out var d)) return d;
-        if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return d;
+        // invariant culture is the fallback. No thousands separator is accepted, so "38.5" under
+        // a comma-decimal culture falls through to the invariant culture instead of reading 385.
+        if (decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var d)) return d;
+        if (decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d)) return d;
         throw new ArgumentException($"El {campo} debe ser un número.");
     }
 

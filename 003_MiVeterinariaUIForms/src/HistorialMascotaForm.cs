@@ -389,10 +389,10 @@ namespace MiVeterinaria.UI.Forms
                 {
                     g.Clear(Color.FromArgb(236, 242, 248));
                     using (Font f = new Font("Segoe UI Emoji", 66F))
+                    using (var b = new SolidBrush(Color.FromArgb(150, 170, 190)))
+                    using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                     {
-                        g.DrawString("🐾", f, new SolidBrush(Color.FromArgb(150, 170, 190)),
-                            new RectangleF(0, 0, 240, 210),
-                            new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                        g.DrawString("🐾", f, b, new RectangleF(0, 0, 240, 210), sf);
                     }
                 }
                 foto.Image = marcador;
@@ -470,7 +470,7 @@ namespace MiVeterinaria.UI.Forms
 
         private static DataGridViewTextBoxColumn Col(string n, string h, int w, bool fill = false)
         {
-            DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w };
+            DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             return c;
         }

@@ -230,9 +230,10 @@ namespace MiVeterinaria.UI.Forms
             if (s.Length == 0) return null;
             decimal v;
             // The current culture is tried first, so a string valid in both cultures is read with
-            // the regional separators.
-            if (decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out v)) return v;
-            if (decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v)) return v;
+            // the regional separators. No thousands separator is accepted, so "12.5" under a
+            // comma-decimal culture is read by the invariant culture, not as 125.
+            if (decimal.TryParse(s, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out v)) return v;
+            if (decimal.TryParse(s, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out v)) return v;
             // Guardar catches this and shows the message.
             throw new ArgumentException("El peso debe ser un número (kg).");
         }

@@ -77,7 +77,7 @@ namespace MiVeterinaria.UI.Forms
         /// </summary>
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool right = false)
         {
-            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (name == "Producto") c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (right && name != "Producto") c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             return c;

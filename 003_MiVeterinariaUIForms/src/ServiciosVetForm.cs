@@ -81,8 +81,8 @@ namespace MiVeterinaria.UI.Forms
         private void Editar()
         {
             var it = Sel(); if (it == null) return;
-            using (var f = new ServicioVetEditForm(_s, it))
-                if (f.ShowDialog(this) == DialogResult.OK) Cargar();
+            // Reloaded even after Cancel: a failed save has already filled the listed object.
+            using (var f = new ServicioVetEditForm(_s, it)) { f.ShowDialog(this); Cargar(); }
         }
 
         private void Eliminar()
@@ -96,7 +96,7 @@ namespace MiVeterinaria.UI.Forms
 
         private static DataGridViewTextBoxColumn Col(string n, string h, int w, bool fill = false)
         {
-            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w };
+            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             return c;
         }

@@ -21,7 +21,7 @@ namespace MiVeterinaria.UI.Forms
         private Button _guardar;
         /// <summary>
         /// Empty means no server path is known yet. It is filled from saved configuration or by a
-        /// successful connection test.
+        /// successful connection test, and emptied when the server name is edited.
         /// </summary>
         private string _rutaCaja = "";
 
@@ -73,6 +73,7 @@ namespace MiVeterinaria.UI.Forms
             var btnProbar = new Button { Text = "Probar conexión", Left = 340, Top = 24, Width = 160, Height = 32 };
             UiTheme.EstiloBoton(btnProbar, UiTheme.Acento);
             btnProbar.Click += (o, e) => ProbarCaja();
+            _txtServidor.TextChanged += (o, e) => _rutaCaja = "";
             _panelCaja.Controls.Add(_txtServidor);
             _panelCaja.Controls.Add(btnProbar);
             Controls.Add(_panelCaja);

@@ -44,8 +44,8 @@ namespace MiVeterinaria.UI.Forms
             _modo.Items.Add("Nube Dalrarel  (suscripción mensual)");
             _modo.Items.Add("Servidor propio  (local, sin mensualidad)");
             // Attached before Cargar sets SelectedIndex, so loading a saved mode already runs
-            // AplicarModo once.
-            _modo.SelectedIndexChanged += (a, b) => AplicarModo();
+            // AplicarModo once. The subscription line follows the mode chosen here.
+            _modo.SelectedIndexChanged += (a, b) => { AplicarModo(); MostrarRegistro(); };
             panel.Controls.Add(_modo);
             y += 40;
 

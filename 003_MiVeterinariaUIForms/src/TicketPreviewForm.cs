@@ -144,7 +144,7 @@ namespace MiVeterinaria.UI.Forms
 
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false, bool right = false)
         {
-            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             if (right) c.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             return c;

@@ -9,7 +9,7 @@ namespace MiVeterinaria.UI.Forms
     {
         private readonly AppServices _s;
         private readonly Usuario _usuario;
-        private readonly bool _esNuevo;
+        private bool _esNuevo;
 
         private TextBox _txtNombre = null!;
         private TextBox _txtUsuario = null!;
@@ -110,6 +110,8 @@ namespace MiVeterinaria.UI.Forms
                 if (_esNuevo)
                 {
                     var id = _s.Usuarios.Crear(_usuario, _txtPassword.Text, _txtPin.Text);
+                    // Created: a second Guardar after a failure below edits this user.
+                    _usuario.Id = id; _esNuevo = false;
                     _s.Auditoria.Registrar(_s.Session.UsuarioActual!.Id, "usuario.crear", "usuarios", id.ToString(), _usuario.NombreUsuario);
                 }
                 else

@@ -137,7 +137,7 @@ namespace MiVeterinaria.UI.Forms
 
         private static DataGridViewTextBoxColumn Col(string n, string h, int w, bool fill = false)
         {
-            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w };
+            var c = new DataGridViewTextBoxColumn { Name = n, HeaderText = h, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             return c;
         }

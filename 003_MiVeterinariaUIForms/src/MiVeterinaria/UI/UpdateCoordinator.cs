@@ -141,11 +141,15 @@ namespace MiVeterinaria.UI
                     {
                         Pending = null;
                         Ready = false;
+                        InstallOnExit = false;
                         Status = "Mi Veterinaria está actualizado (" + Current.ToString(3) + ").";
                         return;
                     }
+                    // A package that is replaced or not ready any more is no longer the one the
+                    // user asked to install, so the request is dropped with it.
                     Pending = update;
                     Ready = false;
+                    InstallOnExit = false;
                     Status = "Descargando Mi Veterinaria " + update.Release.Version + "…";
                     Notify();
                     var p = new Progress<int>(v =>
@@ -183,6 +187,7 @@ namespace MiVeterinaria.UI
                 if (!token.IsCancellationRequested)
                 {
                     Ready = false;
+                    InstallOnExit = false;
                     Status = "No se pudo preparar la actualización. " + x.Message;
                 }
             }
