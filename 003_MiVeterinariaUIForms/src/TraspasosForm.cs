@@ -334,11 +334,11 @@ namespace MiVeterinaria.UI.Forms
             var h = new Thread(() =>
             {
                 // Sync runs off the UI thread. The history reload is marshalled back because it
-                // touches controls.
-                _s.Sync.SincronizarAhora();
+                // touches controls, and a failed sync is shown in the history's notice.
+                var r = _s.Sync.SincronizarAhora();
                 try
                 {
-                    if (IsHandleCreated) BeginInvoke(new Action(CargarHistorial));
+                    if (IsHandleCreated) BeginInvoke(new Action(() => { CargarHistorial(); if (!r.Ok) { _avisoHist.ForeColor = UiTheme.Peligro; _avisoHist.Text = r.Mensaje; } }));
                 }
                 catch { }
             }) { IsBackground = true };

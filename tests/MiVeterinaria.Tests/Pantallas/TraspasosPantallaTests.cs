@@ -10,7 +10,8 @@ namespace MiVeterinaria.Tests.Pantallas
     public class TraspasosPantallaTests
     {
         // Two branches joined to the test server's chain DEMO: the transfer screen of "Matriz",
-        // shown as the menu opens it, lists "Centro" as a destination once its thread comes back.
+        // shown as the menu opens it, lists "Centro" as a destination once its thread comes back;
+        // with the server gone, «Sincronizar ahora» says the sync failed.
         [Fact]
         public void LaPantallaDeTraspasosListaLaOtraSucursal()
         {
@@ -31,6 +32,13 @@ namespace MiVeterinaria.Tests.Pantallas
                         var reloj = Stopwatch.StartNew();
                         while (destino.Items.Count == 0 && reloj.Elapsed < TimeSpan.FromSeconds(30)) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
                         Assert.Equal(new[] { "Centro" }, destino.Items.Cast<object>().Select(x => x.ToString()));
+
+                        nube.Servidor.Dispose();
+                        var aviso = (Label)typeof(TraspasosForm).GetField("_avisoHist", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
+                        typeof(TraspasosForm).GetMethod("SincronizarAhora", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+                        reloj.Restart();
+                        while (!aviso.Text.StartsWith("No se pudo") && reloj.Elapsed < TimeSpan.FromSeconds(20)) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+                        Assert.StartsWith("No se pudo sincronizar", aviso.Text);
                         f.Close();
                     }
                 }
