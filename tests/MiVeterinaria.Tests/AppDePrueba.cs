@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
@@ -89,6 +90,11 @@ namespace MiVeterinaria.Tests
                 return texto;
             }
         }
+
+        // A screen's private field, and a call of its private method without arguments, as the
+        // screen's own buttons reach them.
+        public static T Campo<T>(object pantalla, string nombre) => (T)pantalla.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pantalla);
+        public static object Llamar(object pantalla, string metodo) => pantalla.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pantalla, null);
 
         // WinForms needs a single-threaded apartment; a screen that opens a modal message box
         // while loading would wait forever, so the wait is bounded.

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using MiVeterinaria.Core.Models;
@@ -15,9 +14,6 @@ namespace MiVeterinaria.Tests.Pantallas
     // The pet and consultation record screens, and the search of other branches' records.
     public class ExpedientesPantallasTests
     {
-        private static T Campo<T>(Form f, string nombre) => (T)f.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-        private static void Llamar(Form f, string metodo) => f.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
-
         // Under a comma-decimal culture a weight or temperature typed with a point is still its
         // decimal value, in MascotaEditForm and in ExpedienteConsultaForm.
         [Fact]
@@ -33,17 +29,17 @@ namespace MiVeterinaria.Tests.Pantallas
                     var id = s.Mascotas.Crear(new Mascota { ClienteId = cliente, Nombre = "Firulais", Especie = "Perro", Tamano = "mediano" });
                     using (var f = new MascotaEditForm(s, s.Mascotas.ObtenerPorId(id)))
                     {
-                        Campo<TextBox>(f, "_peso").Text = "12.5";
-                        Llamar(f, "Guardar");
+                        AppDePrueba.Campo<TextBox>(f, "_peso").Text = "12.5";
+                        AppDePrueba.Llamar(f, "Guardar");
                     }
                     Assert.Equal(12.5m, s.Mascotas.ObtenerPorId(id).Peso);
 
                     var consulta = s.Consultas.Crear(id, new[] { s.ServiciosVet.Listar(true).First().Id }, "Dra. Ruiz", "Revisión", "", s.Session.UsuarioActual.Id);
                     using (var f = new ExpedienteConsultaForm(s, s.Consultas.ObtenerPorId(consulta)))
                     {
-                        Campo<TextBox>(f, "_peso").Text = "12.5";
-                        Campo<TextBox>(f, "_temperatura").Text = "38.5";
-                        Llamar(f, "Guardar");
+                        AppDePrueba.Campo<TextBox>(f, "_peso").Text = "12.5";
+                        AppDePrueba.Campo<TextBox>(f, "_temperatura").Text = "38.5";
+                        AppDePrueba.Llamar(f, "Guardar");
                     }
                     var guardada = s.Consultas.ObtenerPorId(consulta);
                     Assert.Equal((12.5m, 38.5m), (guardada.Peso, guardada.Temperatura));
@@ -70,11 +66,11 @@ namespace MiVeterinaria.Tests.Pantallas
                     using (var f = new BuscarMascotaRedForm(s))
                     {
                         f.Show();
-                        var boton = Campo<Button>(f, "_btnSync");
-                        Llamar(f, "SincronizarAhora");
+                        var boton = AppDePrueba.Campo<Button>(f, "_btnSync");
+                        AppDePrueba.Llamar(f, "SincronizarAhora");
                         var limite = DateTime.Now.AddSeconds(60);
                         while (!boton.Enabled && DateTime.Now < limite) { Application.DoEvents(); Thread.Sleep(20); }
-                        Assert.StartsWith("No se pudo sincronizar", Campo<Label>(f, "_aviso").Text);
+                        Assert.StartsWith("No se pudo sincronizar", AppDePrueba.Campo<Label>(f, "_aviso").Text);
                         f.Close();
                     }
                 }

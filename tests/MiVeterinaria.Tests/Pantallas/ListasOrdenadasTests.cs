@@ -13,9 +13,8 @@ namespace MiVeterinaria.Tests.Pantallas
 {
     public class ListasOrdenadasTests
     {
-        private static object Campo(Form f, string nombre) => f.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-        private static object Sel(Form f) => f.GetType().GetMethod("Sel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
-        private static int Fila(Form f, string grid) => ((DataGridView)Campo(f, grid)).CurrentRow.Index;
+        private static object Sel(Form f) => AppDePrueba.Llamar(f, "Sel");
+        private static int Fila(Form f, string grid) => AppDePrueba.Campo<DataGridView>(f, grid).CurrentRow.Index;
 
         // A left click on a column header, as the mouse gives it to the grid.
         private static void ClicEnEncabezado(DataGridView g, int columna) =>
@@ -62,22 +61,22 @@ namespace MiVeterinaria.Tests.Pantallas
                     (() => new CitasForm(s), "_grid", 2, f => ((Cita)Sel(f)).MascotaNombre),
                     (() => new HistorialMascotaForm(s, rocky), "_gConsultas", 1, f => ((Consulta)Sel(f)).Motivo),
                     (() => new VacunasMascotaForm(s, rocky), "_grid", 1, f => ((Vacuna)Sel(f)).Nombre),
-                    (() => new RecordatoriosForm(s), "_grid", 3, f => ((List<Vacuna>)Campo(f, "_datos"))[Fila(f, "_grid")].Nombre),
+                    (() => new RecordatoriosForm(s), "_grid", 3, f => AppDePrueba.Campo<List<Vacuna>>(f, "_datos")[Fila(f, "_grid")].Nombre),
                     (() => new ServiciosVetForm(s), "_grid", 0, f => ((ServicioVet)Sel(f)).Nombre),
                     (() => new UsuariosForm(s), "_grid", 0, f => ((Usuario)Sel(f)).Nombre),
                     (() => new TicketsPendientesForm(s, 0), "_grid", 0, f => "#" + ((Pendiente)Sel(f)).Numero),
-                    (() => new ComprasForm(s), "_grid", 0, f => ((Label)Campo(f, "_lblDetalle")).Text.Replace("Detalle de la compra ", "")),
+                    (() => new ComprasForm(s), "_grid", 0, f => AppDePrueba.Campo<Label>(f, "_lblDetalle").Text.Replace("Detalle de la compra ", "")),
                     (() => new ProductosForm(s), "_grid", 2, f => ((Producto)Sel(f)).Nombre),
                     (() => new ProveedoresForm(s), "_grid", 0, f => ((Proveedor)Sel(f)).Nombre),
                     (() =>
                     {
                         var f = new NuevaCompraForm(s);
-                        var lineas = (List<CompraLinea>)Campo(f, "_lineas");
+                        var lineas = AppDePrueba.Campo<List<CompraLinea>>(f, "_lineas");
                         lineas.Add(new CompraLinea { ProductoId = producto, Nombre = "Arena", Cantidad = 1, CostoUnitario = 60m });
                         lineas.Add(new CompraLinea { ProductoId = producto - 1, Nombre = "Croquetas", Cantidad = 1, CostoUnitario = 60m });
-                        f.GetType().GetMethod("Refrescar", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+                        AppDePrueba.Llamar(f, "Refrescar");
                         return f;
-                    }, "_grid", 0, f => ((List<CompraLinea>)Campo(f, "_lineas"))[Fila(f, "_grid")].Nombre)
+                    }, "_grid", 0, f => AppDePrueba.Campo<List<CompraLinea>>(f, "_lineas")[Fila(f, "_grid")].Nombre)
                 };
                 var fallas = new List<string>();
                 foreach (var (crear, nombreGrid, columna, elegido) in pantallas)
@@ -85,7 +84,7 @@ namespace MiVeterinaria.Tests.Pantallas
                     {
                         f.Show();
                         Application.DoEvents();
-                        var grid = (DataGridView)Campo(f, nombreGrid);
+                        var grid = AppDePrueba.Campo<DataGridView>(f, nombreGrid);
                         for (int clic = 0; clic < 2; clic++)
                         {
                             ClicEnEncabezado(grid, columna);

@@ -34,8 +34,8 @@ namespace MiVeterinaria.Tests.Pantallas
                         Assert.Equal(new[] { "Centro" }, destino.Items.Cast<object>().Select(x => x.ToString()));
 
                         nube.Servidor.Dispose();
-                        var aviso = (Label)typeof(TraspasosForm).GetField("_avisoHist", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
-                        typeof(TraspasosForm).GetMethod("SincronizarAhora", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+                        var aviso = AppDePrueba.Campo<Label>(f, "_avisoHist");
+                        AppDePrueba.Llamar(f, "SincronizarAhora");
                         reloj.Restart();
                         while (!aviso.Text.StartsWith("No se pudo") && reloj.Elapsed < TimeSpan.FromSeconds(20)) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
                         Assert.StartsWith("No se pudo sincronizar", aviso.Text);
