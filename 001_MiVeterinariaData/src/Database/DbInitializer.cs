@@ -42,8 +42,7 @@ namespace MiVeterinaria.Data.Database
                 Ejecutar(conn, "PRAGMA synchronous = NORMAL;");
                 // The base schema runs on every start, before migrations, so it has to be safe to
                 // re-run against an existing database.
-                string sql = LeerSchema();
-                Ejecutar(conn, sql);
+                Ejecutar(conn, LeerSchema());
                 AplicarMigraciones(conn);
                 AsegurarIndicesUnicos(conn);
                 // The triggers and indexes are created together or not at all.

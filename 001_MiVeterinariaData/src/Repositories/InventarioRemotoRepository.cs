@@ -35,7 +35,7 @@ namespace MiVeterinaria.Data.Repositories
                     cn.Execute(sql, new { f.SucursalId, f.SucursalNombre, f.Codigo, f.Nombre,
                         Existencia = f.Existencia.ToString(CultureInfo.InvariantCulture),
                         Precio = f.Precio.ToString(CultureInfo.InvariantCulture),
-                        ActualizadoUtc = f.ActualizadoUtc.HasValue ? f.ActualizadoUtc.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : (string)null,
+                        ActualizadoUtc = f.ActualizadoUtc.HasValue ? f.ActualizadoUtc.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : null,
                         f.Version }, tr);
                 }
                 tr.Commit();
