@@ -246,10 +246,10 @@ namespace MiVeterinaria.Reports
             // content is laid out, e.g. "Historial clínico  ·  2 / 3".
             for (int i = 0; i < document.PageCount; i++)
             {
-                using (XGraphics page = XGraphics.FromPdfPage(document.Pages[i], XGraphicsPdfPageOptions.Append))
+                using (XGraphics footer = XGraphics.FromPdfPage(document.Pages[i], XGraphicsPdfPageOptions.Append))
                 {
                     XFont small = new XFont("Arial", 8);
-                    page.DrawString(title + "  ·  " + (i + 1) + " / " + document.PageCount, small,
+                    footer.DrawString(title + "  ·  " + (i + 1) + " / " + document.PageCount, small,
                         XBrushes.Gray, new XRect(Margin, document.Pages[i].Height - 28,
                         document.Pages[i].Width - Margin * 2, 12), XStringFormats.TopRight);
                 }
@@ -427,10 +427,9 @@ namespace MiVeterinaria.Reports
             if (receta.FechaEmision == null) throw new InvalidOperationException("La receta debe estar emitida antes de generar su PDF.");
             using (var pdf = new PdfLayout(receta.NegocioNombre, "Receta veterinaria"))
             {
-                string context = receta.Folio + " · " + receta.PacienteNombre;
                 // Estado is compared exactly with "anulada". When it matches, every later page is
                 // marked ANULADA and the annulment block comes before the prescription itself.
-                pdf.Context = (receta.Estado == "anulada" ? "ANULADA · " : "") + context;
+                pdf.Context = (receta.Estado == "anulada" ? "ANULADA · " : "") + receta.Folio + " · " + receta.PacienteNombre;
                 if (receta.Estado == "anulada")
                 {
                     pdf.Section("RECETA ANULADA");
