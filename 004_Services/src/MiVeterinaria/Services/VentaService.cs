@@ -4,7 +4,6 @@ using MiVeterinaria.Core.Dtos;
 using MiVeterinaria.Core.Enums;
 using MiVeterinaria.Core.Interfaces;
 using MiVeterinaria.Core.Models;
-using VentaPago = MiVeterinaria.Core.Models.PagoVenta;
 
 namespace MiVeterinaria.Services
 {
@@ -98,14 +97,14 @@ namespace MiVeterinaria.Services
         /// </summary>
         public Venta RegistrarVentaConTotales(IList<VentaLinea> lineas, IList<PagoInput> pagos,
             decimal descuentoGeneral, Core.Dtos.TotalesVenta totalesGuardados,
-            int usuarioId, int cajaSesionId, int ordenLavadoId, out decimal cambio)
+            int usuarioId, int cajaSesionId, int consultaId, out decimal cambio)
         {
             // Order sales must bring their own totals and a positive order id; there is no pending
             // ticket on this path.
             if (totalesGuardados == null) throw new ArgumentNullException("totalesGuardados");
-            if (ordenLavadoId <= 0) throw new ArgumentOutOfRangeException("ordenLavadoId");
+            if (consultaId <= 0) throw new ArgumentOutOfRangeException("consultaId");
             return RegistrarVentaInterna(lineas, pagos, descuentoGeneral, totalesGuardados,
-                usuarioId, cajaSesionId, null, ordenLavadoId, out cambio);
+                usuarioId, cajaSesionId, null, consultaId, out cambio);
         }
 
         public Venta RegistrarVenta(IList<VentaLinea> lineas, IList<PagoInput> pagos,
@@ -136,7 +135,7 @@ namespace MiVeterinaria.Services
             int usuarioId,
             int cajaSesionId,
             int? pendienteId,
-            int? ordenLavadoId,
+            int? consultaId,
             out decimal cambio)
         {
             // The out parameter has to be assigned before any validation can throw.
@@ -267,8 +266,8 @@ namespace MiVeterinaria.Services
 
             // Cash covers only what non-cash payments leave unpaid. For example, a total of 300
             // with card 100 and cash 500 leaves 200 for cash, so the change is 300.
-            decimal cobradoNoEfectivo = totales.Total - noEfectivo < 0m ? 0m : totales.Total - noEfectivo;
-            cambio = efectivo - cobradoNoEfectivo;
+            decimal porCobrarEnEfectivo = totales.Total - noEfectivo < 0m ? 0m : totales.Total - noEfectivo;
+            cambio = efectivo - porCobrarEnEfectivo;
             if (cambio < 0m) cambio = 0m;
 
             var venta = new Venta
@@ -280,7 +279,7 @@ namespace MiVeterinaria.Services
                 Impuesto = totales.Impuesto,
                 Total = totales.Total,
                 PendienteId = pendienteId,
-                ConsultaId = ordenLavadoId
+                ConsultaId = consultaId
             };
 
             foreach (var l in lineas)
@@ -304,7 +303,7 @@ namespace MiVeterinaria.Services
             {
                 // Cash is skipped here and added once below, net of change.
                 if (p.Monto <= 0m || p.Metodo == MetodoPago.Efectivo) continue;
-                venta.Pagos.Add(new VentaPago
+                venta.Pagos.Add(new PagoVenta
                 {
                     Metodo = MetodoTexto(p.Metodo),
                     Monto = p.Monto
@@ -315,7 +314,7 @@ namespace MiVeterinaria.Services
             // Recorded payments then add up to the sale total.
             decimal efectivoAplicado = efectivo - cambio;
             if (efectivoAplicado > 0m)
-                venta.Pagos.Add(new VentaPago { Metodo = "efectivo", Monto = efectivoAplicado });
+                venta.Pagos.Add(new PagoVenta { Metodo = "efectivo", Monto = efectivoAplicado });
 
             // The stock decrement, and marking the pending ticket or order, happen inside the
             // repository call.
@@ -390,8 +389,7 @@ namespace MiVeterinaria.Services
         {
             // The printer name is read from configuration on every print, so a changed setting
             // takes effect without rebuilding the service.
-            string nombre = _config.TicketImpresora;
-            _printer.Imprimir(ticket, nombre);
+            _printer.Imprimir(ticket, _config.TicketImpresora);
         }
 
         public string VistaPreviaTicket(TicketData ticket) => _printer.VistaPreviaTexto(ticket);
