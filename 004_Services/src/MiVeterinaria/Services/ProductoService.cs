@@ -118,12 +118,12 @@ namespace MiVeterinaria.Services
             Normalizar(p);
             // Si el código pertenece a un producto inactivo, se reactiva ese producto
             // en lugar de crear otro.
-            var visible = string.IsNullOrWhiteSpace(p.CodigoBarras) ? null : _productos.ObtenerPorCodigoIncluyendoInactivos(p.CodigoBarras);
-            if (visible != null && !visible.Activo)
+            var existente = string.IsNullOrWhiteSpace(p.CodigoBarras) ? null : _productos.ObtenerPorCodigoIncluyendoInactivos(p.CodigoBarras);
+            if (existente != null && !existente.Activo)
             {
                 // Id is set before Validar so the duplicate-code check excludes the inactive row
                 // being reactivated. Otherwise it would reject its own barcode.
-                p.Id = visible.Id; p.Activo = true; Validar(p);
+                p.Id = existente.Id; p.Activo = true; Validar(p);
                 // Unlike Actualizar, this call also writes Existencia from p, together with the
                 // user, a reason and the barcode.
                 _productos.ActualizarIncluyendoExistencia(p, usuarioId, "Reactivación de producto", p.CodigoBarras);

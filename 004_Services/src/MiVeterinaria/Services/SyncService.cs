@@ -581,10 +581,9 @@ namespace MiVeterinaria.Services
         // ------------------------------------------------------------------
         private void SubirVentasResumen(string baseUrl, string token)
         {
-            IVentaRepository ventas = _ventas;
             // Every run resends the last 60 days up to today's local date, not only the days since
             // the last upload.
-            List<VentaDiaResumen> dias = ventas.ResumenPorDia(DateTime.Now.Date.AddDays(-60));
+            List<VentaDiaResumen> dias = _ventas.ResumenPorDia(DateTime.Now.Date.AddDays(-60));
             if (dias == null || dias.Count == 0) return;
             List<object> lista = new List<object>();
             foreach (VentaDiaResumen x in dias)
@@ -749,9 +748,9 @@ namespace MiVeterinaria.Services
                         };
                         if (x.ContainsKey("items"))
                         {
-                            IEnumerable als = x["items"] as IEnumerable;
-                            if (als != null)
-                                foreach (object o in als)
+                            IEnumerable lineas = x["items"] as IEnumerable;
+                            if (lineas != null)
+                                foreach (object o in lineas)
                                 {
                                     var o2 = o as Dictionary<string, object>;
                                     if (o2 != null)
