@@ -2,12 +2,12 @@ using System; using System.Data; using System.Globalization; using MiVeterinaria
  /// <summary>
  /// No PIN, no report draft, cloud skipped and services skipped.
  /// </summary>
- public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono){Completar(nombre,usuario,password,negocio,direccion,telefono,(EmailReportSetupDraft)null,false,null);}
+ public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono){Completar(nombre,usuario,password,negocio,direccion,telefono,null,false,null);}
  /// <summary>
  /// The PIN overload rejects a blank PIN before delegating, because the core accepts an empty PIN
  /// as none.
  /// </summary>
- public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono,string pin){if(string.IsNullOrWhiteSpace(pin))throw new ArgumentException("Escribe un PIN para esta cuenta.");AuthService.ValidarPinNuevo(pin,false);Completar(nombre,usuario,password,negocio,direccion,telefono,(EmailReportSetupDraft)null,false,pin);} public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono,EmailReportSetupDraft informes,bool configurarNube,string pin=null){CompletarCore(nombre,usuario,password,negocio,direccion,telefono,informes,configurarNube,null,pin);} public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono,EmailServicesSetupDraft servicios){CompletarCore(nombre,usuario,password,negocio,direccion,telefono,null,false,servicios,null);}
+ public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono,string pin){if(string.IsNullOrWhiteSpace(pin))throw new ArgumentException("Escribe un PIN para esta cuenta.");AuthService.ValidarPinNuevo(pin,false);Completar(nombre,usuario,password,negocio,direccion,telefono,null,false,pin);} public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono,EmailReportSetupDraft informes,bool configurarNube,string pin=null){CompletarCore(nombre,usuario,password,negocio,direccion,telefono,informes,configurarNube,null,pin);} public void Completar(string nombre,string usuario,string password,string negocio,string direccion,string telefono,EmailServicesSetupDraft servicios){CompletarCore(nombre,usuario,password,negocio,direccion,telefono,null,false,servicios,null);}
  /// <summary>
  /// informes and servicios are saved independently. A null servicios still writes the skipped
  /// services defaults.

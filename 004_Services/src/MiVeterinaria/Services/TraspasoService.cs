@@ -40,7 +40,7 @@ namespace MiVeterinaria.Services
             var t=_repo.ObtenerPorUid(uid);if(t==null||t.EsMioOrigen||t.Estado!="enviado")throw new InvalidOperationException("El traspaso no está disponible para recibir.");
             // When no product matches the code, one is created with the received quantity as stock
             // and zero price and cost.
-            foreach(var it in t.Items){bool ok=_productos.AjustarExistenciaPorCodigo(it.Codigo,it.Cantidad,usuarioId,"Traspaso entrada",t.Folio);if(!ok)CrearProductoRecibido(it);}
+            foreach(var it in t.Items){if(!_productos.AjustarExistenciaPorCodigo(it.Codigo,it.Cantidad,usuarioId,"Traspaso entrada",t.Folio))CrearProductoRecibido(it);}
             _repo.CambiarEstado(uid,"recibido");_repo.MarcarEntrada(uid);
         }
         public void Rechazar(string uid)

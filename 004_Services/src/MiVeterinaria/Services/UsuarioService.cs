@@ -58,8 +58,7 @@ namespace MiVeterinaria.Services
         {
             AuthService.ValidarPinNuevo(pin, enUso: false);
             // An empty PIN clears the stored hash instead of hashing an empty string.
-            string hashAuto = string.IsNullOrEmpty(pin) ? null : PasswordHasher.CrearHashAutocontenido(pin);
-            _usuarios.CambiarPin(usuarioId, hashAuto);
+            _usuarios.CambiarPin(usuarioId, string.IsNullOrEmpty(pin) ? null : PasswordHasher.CrearHashAutocontenido(pin));
         }
         public void CambiarActivo(int usuarioId, bool activo) { _usuarios.CambiarActivo(usuarioId, activo); }
         public List<Permiso> ListarPermisos() { return _usuarios.ListarPermisos(); }
