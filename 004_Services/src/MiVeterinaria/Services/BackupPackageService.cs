@@ -1,6 +1,6 @@
 using Dapper;
 using Kodomo.Access;
-using Kodomo.Access.Backups;using Microsoft.Data.Sqlite;using System;using System.Collections.Generic;using System.IO;using System.IO.Compression;using System.Linq;
+using Kodomo.Access.Backups;using Microsoft.Data.Sqlite;using MiVeterinaria.Data.Database;using System;using System.Collections.Generic;using System.IO;using System.IO.Compression;using System.Linq;
 namespace MiVeterinaria.Services{public sealed class BackupPackageService{readonly string data;
 public BackupPackageService(string directory){data=Path.GetFullPath(directory);}
 /// <summary>
@@ -34,11 +34,11 @@ catch{if(File.Exists(zip))File.Delete(zip);throw;}finally{if(Directory.Exists(st
 string CopyAsset(string original,string folder,string stage){string source=Path.IsPathRooted(original)?original:Path.Combine(data,original.Replace('/',Path.DirectorySeparatorChar));source=Path.GetFullPath(source);string ext=Path.GetExtension(source).ToLowerInvariant();if(!new[]{".png",".jpg",".jpeg",".gif",".bmp",".webp",".pdf"}.Contains(ext))throw new InvalidDataException("Un archivo adjunto tiene un formato no admitido: "+Path.GetFileName(source));if(!File.Exists(source))throw new FileNotFoundException("Falta una imagen o receta del respaldo: "+Path.GetFileName(source));if((File.GetAttributes(source)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("No se pueden respaldar enlaces a otros archivos.");string rel=folder+"/"+BackupArchive.Digest(source)+ext,dest=Path.Combine(stage,rel.Replace('/',Path.DirectorySeparatorChar));Directory.CreateDirectory(Path.GetDirectoryName(dest));if(!File.Exists(dest))File.Copy(source,dest);return rel;}
 public static void ValidateDatabase(SqliteConnection c,BackupPackageManifest m)
 {
-    // Only schema versions 1 to 16 are accepted, and all eight core tables must exist.
+    // Only schema versions 1 to DbInitializer.VersionEsquemaActual are accepted, and all eight core tables must exist.
     if (
         c.ExecuteScalar<string>("PRAGMA integrity_check") != "ok"
         || c.ExecuteScalar<int>("PRAGMA user_version") < 1
-        || c.ExecuteScalar<int>("PRAGMA user_version") > 16
+        || c.ExecuteScalar<int>("PRAGMA user_version") > DbInitializer.VersionEsquemaActual
         || c.ExecuteScalar<int>("SELECT count(*) FROM sqlite_master WHERE type='table' AND name IN (" +
                               "'usuarios','productos','ventas','configuracion','mascotas','consultas','lab_estudios','lab_adjuntos')") != 8
     )
