@@ -361,12 +361,12 @@ namespace MiVeterinaria.UI.Forms
             _lblCaja.ForeColor = _s.Session.CajaActual == null ? UiTheme.Peligro : UiTheme.Exito;
             if (_lblRecordatorios != null)
             {
-                int vaciones = _s.Vacunas.ConteoAlertas(15);
+                int vacunas = _s.Vacunas.ConteoAlertas(15);
                 int citas = _s.Citas.ConteoProximas(1);
                 int traspasos = 0;
                 try { traspasos = _s.Traspasos.ContarEntrantes(); } catch { }
                 // The label is empty when all three counts are zero.
-                _lblRecordatorios.Text = (citas > 0 ? "📅 " + citas + " citas   " : "") + (traspasos > 0 ? "📥 " + traspasos + " traspasos   " : "") + (vaciones > 0 ? "🔔 " + vaciones + " avisos" : "");
+                _lblRecordatorios.Text = (citas > 0 ? "📅 " + citas + " citas   " : "") + (traspasos > 0 ? "📥 " + traspasos + " traspasos   " : "") + (vacunas > 0 ? "🔔 " + vacunas + " avisos" : "");
             }
 
             // La visibilidad depende del último emparejamiento de sucursal, por si el usuario

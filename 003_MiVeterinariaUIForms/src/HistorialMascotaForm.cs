@@ -292,13 +292,13 @@ namespace MiVeterinaria.UI.Forms
                 };
 
                 // Con el dueño registrado se añade su dirección al encabezado del expediente.
-                Cliente due = _mascota.ClienteId.HasValue
+                Cliente dueno = _mascota.ClienteId.HasValue
                     ? _s.Clientes.ObtenerPorId(_mascota.ClienteId.Value)
                     : null;
-                // due is null when there is no ClienteId or the client is not found. In that case,
+                // dueno is null when there is no ClienteId or the client is not found. In that case,
                 // or with a blank address, the header keeps its four lines.
-                if (!string.IsNullOrWhiteSpace(due?.Direccion))
-                    encabezado = encabezado.Concat(new[] { "Dirección del propietario: " + due.Direccion }).ToArray();
+                if (!string.IsNullOrWhiteSpace(dueno?.Direccion))
+                    encabezado = encabezado.Concat(new[] { "Dirección del propietario: " + dueno.Direccion }).ToArray();
 
                 // Each Cols array gives one width fraction per header, and each set adds up to
                 // 1.0. Example: 0.16+0.30+0.16+0.16+0.22.

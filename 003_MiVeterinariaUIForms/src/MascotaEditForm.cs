@@ -166,7 +166,7 @@ namespace MiVeterinaria.UI.Forms
         /// la carpeta "imagenes" de la app con un nombre único. Así la ruta no se pierde
         /// si el usuario borra el archivo de origen después.
         /// </summary>
-        private static string GuardarFotoSiHace(string origen, string actual)
+        private static string GuardarFotoSiHaceFalta(string origen, string actual)
         {
             // An empty path means the photo was removed, so the stored photo is cleared.
             if (string.IsNullOrEmpty(origen)) return null;
@@ -210,7 +210,7 @@ namespace MiVeterinaria.UI.Forms
                 m.Activo = true;
                 // This runs before m.Foto is overwritten, so it compares against the photo already
                 // stored.
-                m.Foto = GuardarFotoSiHace(_fotoPath, m.Foto);
+                m.Foto = GuardarFotoSiHaceFalta(_fotoPath, m.Foto);
 
                 // New pets get their Id from Crear. Edited pets keep theirs and are then saved
                 // with Actualizar.

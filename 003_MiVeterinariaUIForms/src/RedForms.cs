@@ -332,11 +332,11 @@ namespace MiVeterinaria.UI.Forms
                 probe.RawFormat.Guid != System.Drawing.Imaging.ImageFormat.Bmp.Guid) throw new ArgumentException("Usa una imagen PNG, JPG o BMP.");
             // The 58 raster comes from the smaller 384 × 160 fit. The stored PNG and the 80 raster
             // both come from the 576 × 240 fit.
-            using var preview = Fit(probe, 384, 160);
+            using var small = Fit(probe, 384, 160);
             using var full = Fit(probe, 576, 240);
             using var pngStream = new System.IO.MemoryStream(); full.Save(pngStream, System.Drawing.Imaging.ImageFormat.Png);
             var png = Convert.ToBase64String(pngStream.ToArray());
-            var r58 = Convert.ToBase64String(Raster(preview)); var r80 = Convert.ToBase64String(Raster(full));
+            var r58 = Convert.ToBase64String(Raster(small)); var r80 = Convert.ToBase64String(Raster(full));
             // The fields change only after every encoding step has succeeded, so an exception
             // leaves the previous logo and _changed untouched.
             _png = png; _r58 = r58; _r80 = r80; _changed = true; ShowLogo();
