@@ -1,7 +1,7 @@
 using System; using System.Drawing; using System.Windows.Forms; using MiVeterinaria.UI.Controls;
 namespace MiVeterinaria.UI.Forms {
  public sealed class InstallationChoiceForm : Form { public bool Recover { get; private set; } public bool Connect { get; private set; } public bool AddBranch { get; private set; }
- public InstallationChoiceForm() { Name = "ElegirUsoEquipo"; Text = "Bienvenido a Mi Veterinaria"; Icon = UiTheme.AppIcon; Font = AccessStyle.Font(10,FontStyle.Regular); BackColor = Color.FromArgb(244,247,250); ClientSize = new Size(760,560); MinimumSize = new Size(620,460); StartPosition=FormStartPosition.CenterScreen; AutoScaleMode=AutoScaleMode.Dpi;
+ public InstallationChoiceForm() { Name = "ElegirUsoEquipo"; Text = "Bienvenido a Mi Veterinaria"; Icon = UiTheme.AppIcon; Font = AccessStyle.Font(10,FontStyle.Regular); BackColor = AccessStyle.Soft; ClientSize = new Size(760,560); MinimumSize = new Size(620,460); StartPosition=FormStartPosition.CenterScreen; AutoScaleMode=AutoScaleMode.Dpi;
  var header=new Panel{Dock=DockStyle.Top,Height=112,Padding=new Padding(24,16,24,10),BackColor=Color.White}; var logo=IntegratedLogo.Create(160,60); logo.Dock=DockStyle.Right; header.Controls.Add(logo);
  var title=new Panel{Dock=DockStyle.Fill};
  title.Controls.Add(new Label{Text="Configura este equipo",Dock=DockStyle.Top,Height=36,Font=AccessStyle.Font(19,FontStyle.Bold),ForeColor=AccessStyle.Ink});

@@ -54,8 +54,7 @@ namespace MiVeterinaria.UI.Forms
             // columns are read-only one by one.
             _serviciosGrid.ReadOnly = false;
             _serviciosGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
-            var colSel = new DataGridViewCheckBoxColumn { Name = "Elegir", HeaderText = "", Width = 55, ReadOnly = false };
-            _serviciosGrid.Columns.Add(colSel);
+            _serviciosGrid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Elegir", HeaderText = "", Width = 55, ReadOnly = false });
             _serviciosGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Servicio", HeaderText = "Servicio", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true });
             _serviciosGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Precio", HeaderText = "Precio", Width = 130, ReadOnly = true });
             _serviciosGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Duracion", HeaderText = "Tiempo", Width = 110, ReadOnly = true });

@@ -148,7 +148,7 @@ namespace MiVeterinaria.UI.Forms
         {
             _avisoEnvio.ForeColor = UiTheme.TextoSuave;
             _avisoEnvio.Text = "Cargando sucursales…";
-            var h = new Thread(() =>
+            new Thread(() =>
             {
                 // Each pair has the branch id in Key and the display name in Value.
                 var lista = _s.Sync.ObtenerSucursalesRed(); // (id, nombre)
@@ -168,8 +168,7 @@ namespace MiVeterinaria.UI.Forms
                         }));
                 }
                 catch { }
-            }) { IsBackground = true };
-            h.Start();
+            }) { IsBackground = true }.Start();
         }
 
         private void AgregarLinea()
@@ -331,7 +330,7 @@ namespace MiVeterinaria.UI.Forms
             // This does nothing until sync is configured, so a created transfer stays local until
             // then.
             if (!_s.Sync.EstaConfigurado) return;
-            var h = new Thread(() =>
+            new Thread(() =>
             {
                 // Sync runs off the UI thread. The history reload is marshalled back because it
                 // touches controls, and a failed sync is shown in the history's notice.
@@ -341,8 +340,7 @@ namespace MiVeterinaria.UI.Forms
                     if (IsHandleCreated) BeginInvoke(new Action(() => { CargarHistorial(); if (!r.Ok) { _avisoHist.ForeColor = UiTheme.Peligro; _avisoHist.Text = r.Mensaje; } }));
                 }
                 catch { }
-            }) { IsBackground = true };
-            h.Start();
+            }) { IsBackground = true }.Start();
         }
 
         // ---------- Helpers ----------
