@@ -246,7 +246,7 @@ namespace MiVeterinaria.UI.Forms
 
         private DataGridViewTextBoxColumn Col(string name, string header, int w, bool fill = false)
         {
-            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w };
+            var c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = w, SortMode = DataGridViewColumnSortMode.NotSortable };
             if (fill) c.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             return c;
         }

@@ -68,6 +68,7 @@ namespace MiVeterinaria.Tests.Pantallas
                     (() => new ComprasForm(s), "_grid", 0, f => AppDePrueba.Campo<Label>(f, "_lblDetalle").Text.Replace("Detalle de la compra ", "")),
                     (() => new ProductosForm(s), "_grid", 2, f => ((Producto)Sel(f)).Nombre),
                     (() => new ProveedoresForm(s), "_grid", 0, f => ((Proveedor)Sel(f)).Nombre),
+                    (() => new BuscarProductoForm(s, ""), "_grid", 1, f => AppDePrueba.Campo<List<Producto>>(f, "_resultados")[Fila(f, "_grid")].Nombre),
                     (() =>
                     {
                         var f = new NuevaCompraForm(s);
